@@ -229,7 +229,7 @@ namespace TalbeRa.ServiceCore
                         // failure before this point leaves the map file unchanged.
                         map.Write(_evrivex);
 
-                        return new EvrivexDeviceEntry(nextEntry, nextKsfId, publicKeyRepresentation, signatureAlgorithm.Algorithm.Id);
+                        return (DeviceEntry)new EvrivexDeviceEntry(nextEntry, nextKsfId, publicKeyRepresentation, signatureAlgorithm.Algorithm.Id);
                     }
                     finally
                     {

@@ -1,0 +1,95 @@
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto.Digests;
+using Org.BouncyCastle.Security;
+using Xunit;
+
+namespace GaltaVo.Tests
+{
+    public class TokenTests
+    {
+        [Fact]
+        public async Task ListsTheTokenWithItsIdAndReader()
+        {
+            using (var token = new TestToken())
+            using (var devices = await token.Pool.ListDevices(CancellationToken.None))
+            {
+                var json = JObject.Parse(Assert.Single(devices).Value.ToJson());
+                Assert.Equal("1020304050607080", (string)json["Id"]);
+                Assert.Equal(TestToken.ReaderName, (string)json["ReaderName"]);
+            }
+        }
+
+        [Fact]
+        public async Task VerifiesTheRightPinAndCountsAWrongOne()
+        {
+            using (var token = new TestToken())
+            using (var device = await token.Device())
+            {
+                Assert.True(await device.Value.VerifyPIN(TestToken.Pin, CancellationToken.None));
+                int before = await device.Value.GetLoginAttemptsLeft(CancellationToken.None);
+                Assert.False(await device.Value.VerifyPIN("000000", CancellationToken.None));
+                Assert.Equal(before - 1, await device.Value.GetLoginAttemptsLeft(CancellationToken.None));
+            }
+        }
+
+        [Theory]
+        [InlineData("1.2.398.3.10.1.1.2.3.2", 131)]
+        [InlineData("1.2.398.3.10.1.1.1.2", 66)]
+        [InlineData(TestToken.Rsa, 270)]
+        public async Task GeneratesAKeyPairForEachAlgorithm(string oid, int publicKeyLength)
+        {
+            using (var token = new TestToken())
+            using (var device = await token.Device())
+            {
+                var first = await device.Value.GenerateEntry(TestToken.Pin, new AlgorithmIdentifier(new DerObjectIdentifier(oid)), 0, CancellationToken.None);
+                var second = await device.Value.GenerateEntry(TestToken.Pin, new AlgorithmIdentifier(new DerObjectIdentifier(oid)), 0, CancellationToken.None);
+                Assert.Equal("\u0001", first.Id);
+                Assert.Equal("\u0002", second.Id);
+                Assert.Equal(publicKeyLength, first.PublicKeyBytes.Length);
+                Assert.NotEqual(first.PublicKeyBytes, second.PublicKeyBytes);
+            }
+        }
+
+        [Fact]
+        public async Task ImportsACertificateOnlyForItsOwnKey()
+        {
+            using (var token = new TestToken())
+            using (var device = await token.Device())
+            {
+                var entry = await token.SigningEntry();
+                Assert.NotNull(entry);
+                var listed = Assert.Single(await device.Value.ListEntries(null, CancellationToken.None));
+                Assert.Equal(entry.SerialNumber, listed.SerialNumber);
+
+                var foreignKey = GeneratorUtilities.GetKeyPairGenerator("RSA");
+                foreignKey.Init(new Org.BouncyCastle.Crypto.KeyGenerationParameters(new SecureRandom(), 1024));
+                var foreign = token.Issue(Org.BouncyCastle.X509.SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(foreignKey.GenerateKeyPair().Public));
+                Assert.False(await device.Value.ImportCertificate(TestToken.Pin, foreign.CertificateStructure.SignatureAlgorithm,
+                    foreign.CertificateStructure.SubjectPublicKeyInfo.PublicKey.GetBytes(), TestToken.Gzip(foreign.GetEncoded()), CancellationToken.None));
+            }
+        }
+
+        [Fact]
+        public async Task SignsADigestThatTheCertificateKeyVerifies()
+        {
+            using (var token = new TestToken())
+            using (var device = await token.Device())
+            {
+                var entry = await token.SigningEntry();
+                var data = System.Text.Encoding.UTF8.GetBytes("document");
+                var digest = DigestUtilities.CalculateDigest("SHA-256", data);
+                var signature = await device.Value.SignDigest(TestToken.Pin, entry, digest, CancellationToken.None);
+
+                var verifier = SignerUtilities.GetSigner("SHA256WITHRSA");
+                verifier.Init(false, entry.Certificate.GetPublicKey());
+                verifier.BlockUpdate(data, 0, data.Length);
+                Assert.True(verifier.VerifySignature(signature));
+            }
+        }
+    }
+}
