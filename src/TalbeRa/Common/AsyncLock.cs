@@ -31,6 +31,11 @@ namespace TalbeRa.Common
             this._semaphore.Wait(cts.Token);
         }
 
+        public SemaphoreSlimReleaser AcquireLock()
+        {
+            return AcquireLock(CancellationToken.None);
+        }
+
         public SemaphoreSlimReleaser AcquireLock(CancellationToken cancellationToken)
         {
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(this._cts.Token, cancellationToken);
@@ -46,6 +51,11 @@ namespace TalbeRa.Common
         {
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(this._cts.Token, cancellationToken);
             await this._semaphore.WaitAsync(cts.Token);
+        }
+
+        public Task<SemaphoreSlimReleaser> AcquireLockAsync()
+        {
+            return AcquireLockAsync(CancellationToken.None);
         }
 
         public async Task<SemaphoreSlimReleaser> AcquireLockAsync(CancellationToken cancellationToken)

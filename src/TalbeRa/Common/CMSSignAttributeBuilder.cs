@@ -69,7 +69,7 @@ namespace TalbeRa.Common
                 // As per http://tools.ietf.org/html/rfc5652 CAdES, 11: should use UTCTime until 2050.
                 return new Org.BouncyCastle.Asn1.Cms.Attribute(
                     PkcsObjectIdentifiers.Pkcs9AtSigningTime,
-                    new DerSet(new Time(DateTime.UtcNow))
+                    new DerSet(new Org.BouncyCastle.Asn1.Cms.Time(DateTime.UtcNow))
                 );
             }
             else

@@ -116,7 +116,7 @@ namespace TalbeRa.Common
                     unsignedAttrs = new Asn1EncodableVector();
 
                 unsignedAttrs.Add(CMSSignAttributeBuilder.BuildTimeStampTokenAttribute(tspResponse));
-                updatedSigners.Add(SignerInformation.ReplaceUnsignedAttributes(signerInformation, new AttributeTable(unsignedAttrs)));
+                updatedSigners.Add(SignerInformation.ReplaceUnsignedAttributes(signerInformation, new Org.BouncyCastle.Asn1.Cms.AttributeTable(unsignedAttrs)));
                 cancellationToken.ThrowIfCancellationRequested();
             }
 

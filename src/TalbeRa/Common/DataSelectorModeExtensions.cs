@@ -7,13 +7,15 @@ namespace TalbeRa.Common
         public static bool PINCodeRequired(this DataSelectorMode mode)
         {
             return mode == DataSelectorMode.DeviceWithPin ||
+                   mode == DataSelectorMode.DeviceEntryWithPin ||
+                   mode == DataSelectorMode.DefaultDeviceEntryWithPin ||
                    mode == DataSelectorMode.DeviceSignatureEntryWithPin ||
                    mode == DataSelectorMode.DeviceAuthenticationEntryWithPin;
         }
 
         public static bool DeviceEntryRequired(this DataSelectorMode mode)
         {
-            return mode != DataSelectorMode.DeviceOnly &&
+            return mode != DataSelectorMode.Ignore &&
                    mode != DataSelectorMode.Device &&
                    mode != DataSelectorMode.DeviceWithPin;
         }

@@ -14,6 +14,7 @@ namespace TalbeRa.ServiceCore
     [Flags, JsonConverter(typeof(ContentServiceGroupsJsonConverter))]
     public enum ContentServiceGroups : byte
     {
+        Empty = 0,
         SIGEX = 0x01,
         NCALayer = 0x02,
         CryptoSocket = 0x04

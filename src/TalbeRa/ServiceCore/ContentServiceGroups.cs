@@ -5,20 +5,6 @@ using Newtonsoft.Json.Linq;
 
 namespace TalbeRa.ServiceCore
 {
-    // https://github.com/JamesNK/Newtonsoft.Json/issues/2337
-    [Flags]
-    public enum ContentServiceGroups
-    {
-        /// <summary>
-        /// Each group is its own bit so groups combine, e.g. Backup | KNcaBasics = 5.
-        /// </summary>
-        Empty = 0,
-        Backup = 0x01,
-        Bio = 0x02,
-        KNcaBasics = 0x04,
-    }
-
-
     internal class ContentServiceGroupsJsonConverter : JsonConverter
     {
         public override bool CanConvert(Type objectType)
@@ -36,7 +22,7 @@ namespace TalbeRa.ServiceCore
             // Desirialize JSON and cast into JObject
             JToken inputToken = JToken.Load(reader) ?? throw new JsonSerializationException("JToken.Load() failed");
             // Expects an object of booleans keyed by flag name. For example,
-            // {"Backup":true,"KNcaBasics":true} gives 5, and missing or false keys leave their bit
+            // {"SIGEX":true,"CryptoSocket":true} gives 5, and missing or false keys leave their bit
             // clear.
             JObject state = JObject.FromObject(inputToken) ?? throw new JsonSerializationException("JObject.Load() failed");
 

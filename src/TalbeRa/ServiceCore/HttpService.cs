@@ -26,7 +26,7 @@ namespace TalbeRa.ServiceCore {
             }
             Id = svcName;
             // A service must expose at least one API group.
-            if (api == ContentServiceGroups.NONE) {
+            if (api == ContentServiceGroups.Empty) {
                 throw new ArgumentNullException(nameof(api));
             }
             API = api;
@@ -78,7 +78,7 @@ namespace TalbeRa.ServiceCore {
         /// </summary>
         /// <returns>True if started. Otherwise false.</returns>
         public async Task<bool> IsStarted() {
-            using (await _lock.AcquireSemaphoreAsync(CancellationToken.None)) {
+            using (await SemaphoreSlimReleaser.AcquireSemaphoreAsync(_lock, CancellationToken.None)) {
                 return _httpServer != null;
             }
         }
@@ -92,7 +92,7 @@ namespace TalbeRa.ServiceCore {
                 throw new Exception("Service allready started");
             }
             try {
-                using (await _lock.AcquireSemaphoreAsync(CancellationToken.None)) {
+                using (await SemaphoreSlimReleaser.AcquireSemaphoreAsync(_lock, CancellationToken.None)) {
                     // secure = true, specifies SSL enabled.
                     _httpServer = new HttpServer(Options.Address, Options.Port, Options.SslKeyPair != null);
                     _httpServer.DocumentRootPath = _options.DocumentRootPath;
@@ -143,7 +143,7 @@ namespace TalbeRa.ServiceCore {
         /// <para>Stop the service if it has been started.</para>
         /// </summary>
         public async Task Stop() {
-            using (await _lock.AcquireSemaphoreAsync(CancellationToken.None)) {
+            using (await SemaphoreSlimReleaser.AcquireSemaphoreAsync(_lock, CancellationToken.None)) {
                 if (_httpServer != null) {
                     _httpServer.Stop();
                     // Clearing the field makes IsStarted false and lets Start run again.

@@ -50,7 +50,7 @@ namespace TalbeRa.ServiceCore
                         configurer,
                         new HttpService(
                             "HttpSigex",
-                            ContentServiceGroups.Sigex,
+                            ContentServiceGroups.SIGEX,
                             new HttpServiceOptions(defAddr, 24680, getHandler, postHandler, optionsHandler)
                             {
                                 Path = "/",
@@ -64,7 +64,7 @@ namespace TalbeRa.ServiceCore
                         configurer,
                         new WebsocketService(
                             "NCA",
-                            ContentServiceGroups.NCA,
+                            ContentServiceGroups.NCALayer,
                             new WebsocketServiceOptions(defAddr, 13579, new NCA.WebsocketHandler())
                             {
                                 Path = "/",

@@ -15,7 +15,7 @@ namespace TalbeRa.ServiceCore
         #endregion
 
         #region members
-        private static readonly Logger _logger = LogManager.GetLog("C:\\develop\\projects\\git\\talbera\\ServiceNetwork\\WebsocketBehaviour.cs");
+        private static readonly TalbeRa.Common.Logger _logger = LogManager.GetLog("C:\\develop\\projects\\git\\talbera\\ServiceNetwork\\WebsocketBehaviour.cs");
         /// <summary>
         /// Each connection gets its own token. It is null before Initialize and after CloseHandler,
         /// and OnMessage treats null as a closed connection.
@@ -223,7 +223,7 @@ namespace TalbeRa.ServiceCore
             _logger.Debug("[{0}]: CloseWithError: {1}", ID, Thread.CurrentThread.ManagedThreadId);
             // Nothing is sent or closed unless the socket is still open. This avoids sending on a
             // connection that has already closed.
-            if (ConnectionState == WebSocketState.Open)
+            if (State == WebSocketState.Open)
             {
                 if (!string.IsNullOrEmpty(errorMessage))
                 {

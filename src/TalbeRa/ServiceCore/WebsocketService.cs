@@ -37,7 +37,7 @@ namespace TalbeRa.ServiceCore
 
             Id = svcName;
 
-            if (api == ContentServiceGroups.none)
+            if (api == ContentServiceGroups.Empty)
             {
                 throw new ArgumentNullException(nameof(api));
             }

@@ -4,7 +4,6 @@ using System.ComponentModel.Design;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using CommonUtilsTypes = TalbeRa.ServiceCore.CS.WebsocketHandlerCommonUtils.CommonUtilsTypes;
 using WebSocketSharp;
 using Org.BouncyCastle.Asn1;
 using TalbeRa.Common;
@@ -29,7 +28,7 @@ namespace TalbeRa.ServiceCore.NCA
     /// </summary>
     static class WebsocketHandlerKNcaCommonUtils
     {
-        private static readonly Logger _logger = LogManager.GetLog();
+        private static readonly TalbeRa.Common.Logger _logger = LogManager.GetLog();
 
         public const string MODULE_NAME = "kz.gov.pki.knca.commonUtils";
 

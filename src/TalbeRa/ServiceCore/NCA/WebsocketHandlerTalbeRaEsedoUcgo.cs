@@ -7,7 +7,6 @@ using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Cms;
 using Org.BouncyCastle.Asn1.X509;
-using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Asn1.Ocsp;
 using Org.BouncyCastle.X509;
 using Org.BouncyCastle.Cms;
