@@ -62,15 +62,24 @@ namespace GaltaVo
         }
 
         /// <summary>
-        /// Mode None returns null without taking the lock or marking the app busy.
+        /// Mode Ignore returns null without taking the lock or marking the app busy.
         /// </summary>
         async Task<DataSelectResult> IDataSelector.Select(IDataSelector.SelectParameters args, CancellationToken cancellationToken)
         {
             int startupThreadId = Thread.CurrentThread.ManagedThreadId;
             _logger.Debug($"IDataSelector.Select [{startupThreadId}]: mode: {args.Mode}, source: {args.Source}, preselected: {args.Selector}");
-            if (args.Mode == DataSelectorMode.None)
+            if (args.Mode == DataSelectorMode.Ignore)
             {
                 return null;
+            }
+            // A page's pre-selection and the default signer are loaded without a dialog.
+            if (args.Selector is not null)
+            {
+                return await args.Source.LoadPreSelected(args.Mode, ((IDataSelector)this).DataSelectResultCreator(), args.Selector, args.IncludeFilter, cancellationToken).ConfigureAwait(false);
+            }
+            if (args.Mode == DataSelectorMode.DefaultDeviceEntryWithPin)
+            {
+                return await SelectDefaultSigner(args.Source, cancellationToken).ConfigureAwait(false);
             }
 
             using (await _lock.AcquireLockAsync().ConfigureAwait(false))
@@ -179,6 +188,33 @@ namespace GaltaVo
                 }
             }
             return result;
+        }
+
+        /// <summary>
+        /// The stored sign entry and PIN of the first paired token that is connected; null when
+        /// none is.
+        /// </summary>
+        private async Task<DataSelectResult> SelectDefaultSigner(DevicePool source, CancellationToken cancellationToken)
+        {
+            using (var connectedDevices = await source.ListDevices(cancellationToken).ConfigureAwait(false))
+            {
+                foreach (var knownDevice in Configuration.KnownDevices.SnapshotDevices().Where(item => item.SignEntry != null && !string.IsNullOrEmpty(item.PINCode)))
+                {
+                    var device = connectedDevices.FirstOrDefault(item => string.Equals(item.Value.Id, knownDevice.DeviceId, StringComparison.OrdinalIgnoreCase));
+                    var entry = device == null ? null : await device.Value.GetEntryById(knownDevice.SignEntry.Id, knownDevice.SignEntry.CertificateDeviceEncoded, cancellationToken).ConfigureAwait(false);
+                    if (entry != null)
+                    {
+                        var result = ((IDataSelector)this).DataSelectResultCreator()();
+                        // The result keeps its own reference; the listing's are released here.
+                        device.Retain();
+                        result.DeviceContext = device;
+                        result.Entry = entry;
+                        result.PINCode = PincodeEncrypter.StringDecrypt(knownDevice.PINCode);
+                        return result;
+                    }
+                }
+            }
+            return null;
         }
 
         private CertificateParser CertificateParserDefault { get; } = new CertificateParserZipped(); // Zipped is the most fail-tolerant one
@@ -293,7 +329,7 @@ namespace GaltaVo
                     }
                     _logger.Info("Generate certificates and keys required for TLS networking");
                     Configuration.TlsSettings = TlsSettings.Generate(PincodeEncrypter.StringEncrypt, 10, 20).Item2;
-                    _ = Configuration.Save();
+                    Configuration.Save();
                     string certificatePath = Path.Combine(AppSettings.ConfigDirectory, "galtavo.ca.crt");
                     // Failing to export the CA certificate is logged only; startup continues.
                     try
@@ -561,7 +597,7 @@ namespace GaltaVo
             if ((await WindowModalHelper.ShowDialogNonBlockingAsync(_notifyConfirmationDialogExit)) ?? false)
             {
                 ForceClose = true;
-                _ = Configuration.Save();
+                Configuration.Save();
                 Current?.Shutdown(0);
                 return;
             }

@@ -400,15 +400,15 @@ namespace GaltaVo {
                     // A new default entry is only saved when another change sets the flag.
                     // Replacing an invalid stored entry forces it to be saved.
                     if (!_windowsSettings.ContainsKey(name)) {
-                        _windowsSettings.Add(name, defaultValue);
+                        _windowsSettings.Add(name, new WindowSettings(defaultValue));
                     } else {
                         _isWindowsSettingsModified = true;
-                        _windowsSettings[name] = defaultValue;
+                        _windowsSettings[name] = new WindowSettings(defaultValue);
                     }
                 }
 
-
-                return result;
+                // A copy, so the window's changes reach the store only through SetWindowSetting.
+                return new WindowSettings(result);
             }
         }
 
@@ -436,13 +436,13 @@ namespace GaltaVo {
                 }
 
                 if (!_windowsSettings.ContainsKey(name)) {
-                    _windowsSettings.Add(name, value);
+                    _windowsSettings.Add(name, new WindowSettings(value));
                     _isWindowsSettingsModified = true;
                 } else {
                     // Relies on WindowSettings.Equals comparing by value. If Equals compared
                     // references, every call would mark the file for a rewrite.
                     if (!value.Equals(_windowsSettings[name])) {
-                        _windowsSettings[name] = value;
+                        _windowsSettings[name] = new WindowSettings(value);
                         _isWindowsSettingsModified = true;
                     }
                 }

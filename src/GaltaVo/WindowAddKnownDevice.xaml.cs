@@ -35,11 +35,15 @@ namespace GaltaVo
 
 		private static readonly Logger _logger = LogManager.GetLog("C:\\develop\\projects\\git\\talbera\\GaltaVo\\WindowAddKnownDevice.xaml.cs");
 
-		internal static bool? ShowAsDialog(Window parentWindow)
+		/// <summary>
+		/// With a device id, only that device is offered, for changing its pairing.
+		/// </summary>
+		internal static bool? ShowAsDialog(Window parentWindow, string deviceId = null)
 		{
 			var wnd = new WindowAddKnownDevice
 			{
-				Owner = parentWindow
+				Owner = parentWindow,
+				_deviceIdFilter = deviceId
 			};
 			// Without a configuration the defaults copied into CurrentWindowState are used.
 			if (App.Configuration != null)
@@ -55,6 +59,8 @@ namespace GaltaVo
 			WindowModalHelper.ShowBlockParent(wnd);
 			return false;
 		}
+
+		private string _deviceIdFilter;
 
 		private DeviceViewModel _selectedDevice;
 
@@ -405,7 +411,8 @@ namespace GaltaVo
 							try
 							{
 								Devices.Clear();
-								if (result == null || result.Count < 1)
+								var found = result.Where(item => _deviceIdFilter == null || string.Equals(item.Key.Value.Id, _deviceIdFilter, StringComparison.OrdinalIgnoreCase)).ToList();
+								if (found.Count < 1)
 								{
 									// An empty but successful result starts another refresh after
 									// DevicesPollInterval. The return skips the not-found
@@ -419,7 +426,7 @@ namespace GaltaVo
 									}
 									Devices.Add(new DeviceViewModel(DeviceViewModel.Types.Failed, true, "rkErrorDevicesNotFound"));
 								}
-								foreach (var item in result ?? Enumerable.Empty<KeyValuePair<DeviceReference, IList<DeviceEntry>>>())
+								foreach (var item in found)
 								{
 									Devices.Add(new DeviceViewModel(item.Key, item.Value));
 								}

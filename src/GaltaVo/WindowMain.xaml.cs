@@ -488,6 +488,22 @@ namespace GaltaVo
             && !CommandDeleteKnownDeviceAsync.IsRunning
             && !CommandApplyAPIsAndRestartAsync.IsRunning;
 
+        /// <summary>
+        /// The language combo's choice; a new choice goes to the configuration, which switches the
+        /// language.
+        /// </summary>
+        public object SelectedLanguage
+        {
+            get => Languages.Current;
+            set
+            {
+                if (value is CultureInfoViewModel language)
+                {
+                    App.Configuration.Language = language.Culture.Name;
+                }
+            }
+        }
+
         private ContentServiceGroups _selectedApis;
         public ContentServiceGroups SelectedApis
         {
