@@ -37,6 +37,10 @@ namespace TalbeRa.Common
         /// </summary>
         public const string ServiceUrlDefault               = "http://tsp.pki.gov.kz";
         /// <summary>
+        /// When set, this environment variable replaces ServiceUrlDefault.
+        /// </summary>
+        public const string ServiceUrlEnvironmentVariable   = "GALTAVO_TSP_URL";
+        /// <summary>
         /// Passed straight to the random generator, so 64 gives a nonce in the range 0 to 2^64 - 1.
         /// </summary>
         public const int    NonceBitLengthDefault           = 64;
@@ -124,7 +128,7 @@ namespace TalbeRa.Common
         public TimeStampClientParameters()
         {
             // Устанавливаем позначения по умолчанию
-            _serviceUrl         = ServiceUrlDefault;
+            _serviceUrl         = Environment.GetEnvironmentVariable(ServiceUrlEnvironmentVariable) ?? ServiceUrlDefault;
             RequestPolicyOid    = TsaPolicyDefault;
             NonceBitLength      = NonceBitLengthDefault;
             UseCertReq          = UseCertReqDefault;

@@ -795,6 +795,10 @@ namespace TalbeRa.ServiceCore.CS
                         [@"signxml"] = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(signedXml)),
                         [@"result"] = @"true"
                     };
+                    if (!string.IsNullOrEmpty(options.id))
+                    {
+                        root[@"id"] = options.id;
+                    }
 
                     rv = root.ToString(Formatting.None);
                 }

@@ -649,63 +649,82 @@ namespace TalbeRa.ServiceCore.NCA
                 throw;
             }
 
-            // The selection result is not disposed on any path here, and no error is recorded on
-            // it.
-            foreach (string item1 in importCertificateConfig.Сertificates)
+            try
             {
-                byte[] certBytes = null;
-                try
-                {
-                    using (TextReader textReader = new StringReader(item1))
-                    {
-                        PemObject pemObj = new PemReader(textReader).ReadPemObject();
-                        // Only the first PEM block of each string is read. Any other block type is
-                        // rejected.
-                        if (!pemObj.Type.Equals("CERTIFICATE"))
-                        {
-                            throw new Exception("PEM header for certificate should be CERTIFICATE, but is " + pemObj.Type);
-                        }
-                        certBytes = pemObj.Content;
-                        if ((certBytes == null) || (certBytes.Length == 0))
-                        {
-                            throw new Exception("Certificate is empty");
-                        }
-                    }
-                }
-                catch (Exception e)
-                {
-                    throw new System.Exception("Failed to decode certificate from PEM", e);
-                }
                 cancellationToken.ThrowIfCancellationRequested();
-
-                X509Certificate cert = new CertificateParser().Parse(certBytes);
-                if (cert == null)
+                if (selected?.DeviceContext?.Value == null)
                 {
-                    throw new Exception("Failed to parse certificate");
+                    throw new Exception("Device not found");
                 }
-
-                // The raw public key bits are passed along, presumably so the device can match the
-                // certificate to its key pair.
-                byte[] key = cert.CertificateStructure.SubjectPublicKeyInfo.PublicKeyData.GetBytes();
-
-                using (MemoryStream compressedStream = new MemoryStream())
+                foreach (string item1 in importCertificateConfig.Сertificates)
                 {
-                    // The gzip stream must be closed before ToArray. Closing writes the gzip
-                    // trailer, which Flush alone does not, so reading before that would give
-                    // truncated data.
-                    using (System.IO.Compression.GZipStream gzipStream = new System.IO.Compression.GZipStream(compressedStream, System.IO.Compression.CompressionMode.Compress))
+                    byte[] certBytes = null;
+                    try
                     {
-                        gzipStream.Write(certBytes, 0, certBytes.Length);
-                        gzipStream.Flush();
+                        using (TextReader textReader = new StringReader(item1))
+                        {
+                            PemObject pemObj = new PemReader(textReader).ReadPemObject();
+                            // Only the first PEM block of each string is read. Any other block type is
+                            // rejected.
+                            if (!pemObj.Type.Equals("CERTIFICATE"))
+                            {
+                                throw new Exception("PEM header for certificate should be CERTIFICATE, but is " + pemObj.Type);
+                            }
+                            certBytes = pemObj.Content;
+                            if ((certBytes == null) || (certBytes.Length == 0))
+                            {
+                                throw new Exception("Certificate is empty");
+                            }
+                        }
                     }
-                    var certBytesCompressed = compressedStream.ToArray();
-                    if (!await selected.DeviceContext.Value.ImportCertificate(selected.PINCode, cert.CertificateStructure.SignatureAlgorithm, key, certBytesCompressed, cancellationToken))
+                    catch (Exception e)
                     {
-                        // A refused certificate stops the loop. Certificates imported before it
-                        // stay on the device.
-                        return JToken.FromObject(false);
+                        throw new System.Exception("Failed to decode certificate from PEM", e);
+                    }
+                    cancellationToken.ThrowIfCancellationRequested();
+
+                    X509Certificate cert = new CertificateParser().Parse(certBytes);
+                    if (cert == null)
+                    {
+                        throw new Exception("Failed to parse certificate");
+                    }
+
+                    // The raw public key bits are passed along, presumably so the device can match the
+                    // certificate to its key pair.
+                    byte[] key = cert.CertificateStructure.SubjectPublicKeyInfo.PublicKeyData.GetBytes();
+
+                    using (MemoryStream compressedStream = new MemoryStream())
+                    {
+                        // The gzip stream must be closed before ToArray. Closing writes the gzip
+                        // trailer, which Flush alone does not, so reading before that would give
+                        // truncated data.
+                        using (System.IO.Compression.GZipStream gzipStream = new System.IO.Compression.GZipStream(compressedStream, System.IO.Compression.CompressionMode.Compress))
+                        {
+                            gzipStream.Write(certBytes, 0, certBytes.Length);
+                            gzipStream.Flush();
+                        }
+                        var certBytesCompressed = compressedStream.ToArray();
+                        if (!await selected.DeviceContext.Value.ImportCertificate(selected.PINCode, cert.CertificateStructure.SignatureAlgorithm, key, certBytesCompressed, cancellationToken))
+                        {
+                            // A refused certificate stops the loop. Certificates imported before it
+                            // stay on the device.
+                            return JToken.FromObject(false);
+                        }
                     }
                 }
+            }
+            catch (Exception e)
+            {
+                if (selected != null)
+                {
+                    selected.Error = e;
+                }
+                throw;
+            }
+            finally
+            {
+                // Disposed on every path, so its Handled log runs and the device is released.
+                selected?.Dispose();
             }
             return JToken.FromObject(true);
         }

@@ -397,7 +397,7 @@ namespace TalbeRa.ServiceCore.NCA
                 selected = await dataSelector.Select(new IDataSelector.SelectParameters
                 { Mode = selectMode, Selector = request.Selector, Source = dataProvider }, cancellationToken).ConfigureAwait(false);
             }
-            catch (ServiceCoreException)
+            catch (Exception selectException) when (selectException is ServiceCoreException || selectException is InvalidDataPreSelectedInfo)
             {
                 // Just forward exact code
                 throw;
@@ -507,7 +507,7 @@ namespace TalbeRa.ServiceCore.NCA
                 selected = await dataSelector.Select(new IDataSelector.SelectParameters
                 { Mode = selectMode, Selector = request.Selector, Source = dataProvider }, cancellationToken).ConfigureAwait(false);
             }
-            catch (ServiceCoreException)
+            catch (Exception selectException) when (selectException is ServiceCoreException || selectException is InvalidDataPreSelectedInfo)
             {
                 // Just forward exact code
                 throw;
@@ -671,7 +671,7 @@ namespace TalbeRa.ServiceCore.NCA
                 selected = await dataSelector.Select(new IDataSelector.SelectParameters
                 { Mode = selectMode, Selector = request.Selector, Source = dataProvider }, cancellationToken).ConfigureAwait(false);
             }
-            catch (ServiceCoreException)
+            catch (Exception selectException) when (selectException is ServiceCoreException || selectException is InvalidDataPreSelectedInfo)
             {
                 // Just forward exact code
                 throw;
@@ -764,7 +764,7 @@ namespace TalbeRa.ServiceCore.NCA
                 selected = await dataSelector.Select(new IDataSelector.SelectParameters
                 { Mode = selectMode, Selector = request.Selector, Source = dataProvider }, cancellationToken).ConfigureAwait(false);
             }
-            catch (ServiceCoreException)
+            catch (Exception selectException) when (selectException is ServiceCoreException || selectException is InvalidDataPreSelectedInfo)
             {
                 // Just forward exact code
                 throw;
@@ -854,7 +854,7 @@ namespace TalbeRa.ServiceCore.NCA
                 selected = await dataSelector.Select(new IDataSelector.SelectParameters
                 { Mode = selectMode, Selector = request.Selector, Source = dataProvider }, cancellationToken).ConfigureAwait(false);
             }
-            catch (ServiceCoreException)
+            catch (Exception selectException) when (selectException is ServiceCoreException || selectException is InvalidDataPreSelectedInfo)
             {
                 // Just forward exact code
                 throw;

@@ -181,7 +181,7 @@ namespace TalbeRa.ServiceCore.NCA
                         Source = dataProvider
                     }, cancellationToken).ConfigureAwait(false);
                 }
-                catch (ServiceCoreException)
+                catch (Exception selectException) when (selectException is ServiceCoreException || selectException is InvalidDataPreSelectedInfo)
                 {
                     throw;
                 }
