@@ -62,7 +62,8 @@ namespace GaltaVo
         }
 
         /// <summary>
-        /// Mode Ignore returns null without taking the lock or marking the app busy.
+        /// Mode Ignore returns null, and a page's pre-selection or the default signer is loaded,
+        /// without taking the lock or marking the app busy.
         /// </summary>
         async Task<DataSelectResult> IDataSelector.Select(IDataSelector.SelectParameters args, CancellationToken cancellationToken)
         {

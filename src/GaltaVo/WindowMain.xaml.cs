@@ -488,6 +488,8 @@ namespace GaltaVo
             && !CommandDeleteKnownDeviceAsync.IsRunning
             && !CommandApplyAPIsAndRestartAsync.IsRunning;
 
+        public System.Collections.IEnumerable SupportedLanguages => Languages.Supported;
+
         /// <summary>
         /// The language combo's choice; a new choice goes to the configuration, which switches the
         /// language.

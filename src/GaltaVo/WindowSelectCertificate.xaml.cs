@@ -80,8 +80,11 @@ namespace GaltaVo
 
         public void Cancel()
         {
-            _done.TrySetCanceled();
-            Close();
+            // A window that already closed has completed DoneTask, and is not closed again.
+            if (_done.TrySetCanceled())
+            {
+                Close();
+            }
         }
 
         public ObservableCollection<DeviceViewModel> Devices { get; } = new ObservableCollection<DeviceViewModel>();

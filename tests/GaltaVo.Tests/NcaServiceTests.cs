@@ -173,6 +173,15 @@ namespace GaltaVo.Tests
             Assert.Equal("Module is not supported", (string)Call("no.such.module", "sign")["message"]);
             Assert.Equal("500", (string)Call(CommonUtils, "noSuchMethod")["code"]);
             Assert.Equal("500", (string)Call(CommonUtils, "createCAdESFromBase64", "AKEvrivexStore", "SIGNATURE", 5, true)["code"]);
+            _services.Selector.SelectNothing = true;
+            try
+            {
+                Assert.Contains("Device not found", Call(Basics, "importCertificate", new { certificates = new[] { "-" } }).ToString());
+            }
+            finally
+            {
+                _services.Selector.SelectNothing = false;
+            }
         }
     }
 }

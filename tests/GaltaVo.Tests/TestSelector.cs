@@ -14,6 +14,7 @@ namespace GaltaVo.Tests
     internal class TestSelector : IDataSelector
     {
         public bool CancelNext { get; set; }
+        public bool SelectNothing { get; set; }
         public List<IDataSelector.SelectParameters> Selections { get; } = new List<IDataSelector.SelectParameters>();
         public List<Tuple<int, int>> Progress { get; } = new List<Tuple<int, int>>();
         public IDataSelector.CancelMultisign CancelMultisign { get; private set; }
@@ -25,7 +26,7 @@ namespace GaltaVo.Tests
             Selections.Add(args);
             if (args.Selector != null)
                 return await args.Source.LoadPreSelected(args.Mode, DataSelectResultCreator(), args.Selector, args.IncludeFilter, cancellationToken);
-            if (args.Mode == DataSelectorMode.DefaultDeviceEntryWithPin)
+            if (args.Mode == DataSelectorMode.DefaultDeviceEntryWithPin || SelectNothing)
                 return null;
             if (CancelNext)
             {
