@@ -24,6 +24,11 @@ namespace TalbeRa.ServiceCore.SIGEX
             public DataSelectResult Selected;
             public int Done;
             public volatile bool Cancelled;
+
+            /// <summary>
+            /// Only flags the batch: App calls it while it holds its own lock.
+            /// </summary>
+            public void Cancel() => Cancelled = true;
         }
 
         // Requests are handled one at a time; _batchLock guards the batch against a stop.
@@ -175,9 +180,9 @@ namespace TalbeRa.ServiceCore.SIGEX
             {
                 _batch = batch;
             }
-            if (!dataSelector.UpdateMultisignProgress(0, request.NumberOfDocuments, () => batch.Cancelled = true).GetAwaiter().GetResult())
+            if (!dataSelector.UpdateMultisignProgress(0, request.NumberOfDocuments, batch.Cancel).GetAwaiter().GetResult())
             {
-                batch.Cancelled = true;
+                batch.Cancel();
             }
             WriteJson(res, 200, JObject.FromObject(request));
         }
@@ -226,14 +231,14 @@ namespace TalbeRa.ServiceCore.SIGEX
             }
 
             batch.Done++;
-            bool running = dataSelector.UpdateMultisignProgress(batch.Done, batch.Request.NumberOfDocuments, () => batch.Cancelled = true).GetAwaiter().GetResult();
+            bool running = dataSelector.UpdateMultisignProgress(batch.Done, batch.Request.NumberOfDocuments, batch.Cancel).GetAwaiter().GetResult();
             if (batch.Done == batch.Request.NumberOfDocuments)
             {
                 EndBatch(batch, null);
             }
             else if (!running)
             {
-                batch.Cancelled = true;
+                batch.Cancel();
             }
         }
 
