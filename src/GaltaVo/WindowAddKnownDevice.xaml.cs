@@ -295,8 +295,8 @@ namespace GaltaVo
 			// The commands are created before InitializeComponent because the XAML binds to these
 			// get-only properties, which raise no change notification.
 			CommandCancel = new RelayCommand(CommandCancelExecute);
-			CommandRefreshAsync = new AsyncRelayCommand<int>(CommandRefreshAsyncExecute, CommandRefreshAsyncCanExecute, AsyncRelayCommandOptions.AllowConcurrentExecutions);
-			CommandSaveAsync = new AsyncRelayCommand(CommandSaveAsyncExecute, CommandSaveAsyncCanExecute, AsyncRelayCommandOptions.AllowConcurrentExecutions);
+			CommandRefreshAsync = new AsyncRelayCommand<int>(CommandRefreshAsyncExecute, CommandRefreshAsyncCanExecute, AsyncRelayCommandOptions.AllowConcurrentExecutions | AsyncRelayCommandOptions.FlowExceptionsToTaskScheduler);
+			CommandSaveAsync = new AsyncRelayCommand(CommandSaveAsyncExecute, CommandSaveAsyncCanExecute, AsyncRelayCommandOptions.AllowConcurrentExecutions | AsyncRelayCommandOptions.FlowExceptionsToTaskScheduler);
 			InitializeComponent();
 
 			ResultAction = DefaultResultAction;

@@ -83,7 +83,8 @@ namespace GaltaVo
             // get-only properties, which raise no change notification.
             CommandApplyAPIsAndRestartAsync = new AsyncRelayCommand(
                 CommandApplyAPIsAndRestartAsyncExecute,
-                CommandApplyAPIsAndRestartAsyncCanExecute);
+                CommandApplyAPIsAndRestartAsyncCanExecute,
+                AsyncRelayCommandOptions.FlowExceptionsToTaskScheduler);
 
             CommandViewCertificate = new RelayCommand(
                 CommandViewCertificateExecute,
@@ -103,10 +104,12 @@ namespace GaltaVo
 
             // AllowConcurrentExecutions stops the command from disabling itself while it runs.
             // Exclusivity comes from the IsRunning checks in the CanExecute predicates instead.
+            // FlowExceptionsToTaskScheduler leaves each outcome to the *_PropertyChanged handler
+            // instead of rethrowing it on the UI thread.
             CommandValidateKnownDeviceAsync = new AsyncRelayCommand<KnownDevice>(
                 CommandValidateKnownDeviceAsyncExecute,
                 CommandValidateKnownDeviceAsyncCanExecute,
-                AsyncRelayCommandOptions.AllowConcurrentExecutions);
+                AsyncRelayCommandOptions.AllowConcurrentExecutions | AsyncRelayCommandOptions.FlowExceptionsToTaskScheduler);
 
             CommandModifyKnownDevice = new RelayCommand<KnownDevice>(
                 CommandModifyKnownDeviceExecute,
@@ -115,7 +118,7 @@ namespace GaltaVo
             CommandDeleteKnownDeviceAsync = new AsyncRelayCommand<KnownDevice>(
                 CommandDeleteKnownDeviceAsyncExecute,
                 CommandDeleteKnownDeviceAsyncCanExecute,
-                AsyncRelayCommandOptions.AllowConcurrentExecutions);
+                AsyncRelayCommandOptions.AllowConcurrentExecutions | AsyncRelayCommandOptions.FlowExceptionsToTaskScheduler);
 
             // App.Configuration must be set before construction because it is dereferenced here
             // without a null check.
@@ -491,8 +494,8 @@ namespace GaltaVo
         public System.Collections.IEnumerable SupportedLanguages => Languages.Supported;
 
         /// <summary>
-        /// The language combo's choice; a new choice goes to the configuration, which switches the
-        /// language.
+        /// The language combo's choice; a new choice switches the language, and the configuration,
+        /// which listens to LanguageChanged, marks itself modified.
         /// </summary>
         public object SelectedLanguage
         {
@@ -501,7 +504,7 @@ namespace GaltaVo
             {
                 if (value is CultureInfoViewModel language)
                 {
-                    App.Configuration.Language = language.Culture.Name;
+                    Languages.Current = language;
                 }
             }
         }

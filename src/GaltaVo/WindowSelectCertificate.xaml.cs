@@ -196,6 +196,11 @@ namespace GaltaVo
                     _logger.Warn($"VerifyPIN failed: {ex.Message}");
                     verified = false;
                 }
+                // The window may have closed while the PIN was checked, and its devices with it.
+                if (_closedCTS.IsCancellationRequested)
+                {
+                    return;
+                }
                 if (!verified)
                 {
                     WindowMessageBox.ShowError(this, "rkErrorPincodeInvalid");

@@ -62,5 +62,14 @@ namespace GaltaVo.Tests
             // The batch is over: the next POST announces a new one.
             Assert.Equal(HttpStatusCode.BadRequest, Post("{\"base64\":true}").StatusCode);
         }
+
+        [Fact]
+        public void TellsTheSelectorThatABatchIsOverWhenADocumentFails()
+        {
+            _services.Selector.Progress.Clear();
+            Assert.Equal(HttpStatusCode.OK, Post("{\"numberOfDocuments\":2,\"base64\":true}").StatusCode);
+            Assert.Equal(HttpStatusCode.InternalServerError, Post("not base64!").StatusCode);
+            Assert.Equal(Tuple.Create(2, 2), _services.Selector.Progress.Last());
+        }
     }
 }

@@ -227,11 +227,16 @@ namespace TalbeRa.ServiceCore.SIGEX
             catch (Exception ex)
             {
                 EndBatch(batch, ex);
+                // All done is how App learns that the batch is over: it closes its progress window.
+                if (!batch.Cancelled)
+                    dataSelector.UpdateMultisignProgress(batch.Request.NumberOfDocuments, batch.Request.NumberOfDocuments, batch.Cancel).GetAwaiter().GetResult();
                 throw;
             }
 
             batch.Done++;
-            bool running = dataSelector.UpdateMultisignProgress(batch.Done, batch.Request.NumberOfDocuments, batch.Cancel).GetAwaiter().GetResult();
+            // A batch cancelled while its document was signed is not reported: App has already
+            // closed its progress window, and a report would open a new one.
+            bool running = !batch.Cancelled && dataSelector.UpdateMultisignProgress(batch.Done, batch.Request.NumberOfDocuments, batch.Cancel).GetAwaiter().GetResult();
             if (batch.Done == batch.Request.NumberOfDocuments)
             {
                 EndBatch(batch, null);
