@@ -206,7 +206,7 @@ namespace SolriLor
 
         /// <summary>
         /// Equality compares contents byte by byte, which makes a separately built 3F 00 vector
-        /// compare equal to a path.
+        /// compare equal to a path; the hash is taken over the same contents.
         /// </summary>
         override public bool Equals(Object compareTo)
         {
@@ -220,7 +220,7 @@ namespace SolriLor
 
         override public int GetHashCode()
         {
-            return Storage.GetHashCode();
+            return Storage.Aggregate(17, (hash, value) => hash * 31 + value);
         }
 
         public void Clear()

@@ -94,13 +94,15 @@ namespace SolriLor
         {
             SetupMAC();
             int offset = 0, dataSize = dataToProceed.Size();
-            while (dataSize - offset > 248)
+            // The last block keeps at most 247 bytes, so that its Lc, with the header and MAC
+            // bytes, fits the one length byte; it may be left empty.
+            while (dataSize - offset > 247)
             {
                 var blockToProceed = dataToProceed.SubVector(offset, offset + 248);
                 VccDataBlock(blockToProceed);
                 offset += 248;
             }
-            var lastDataBlock = dataToProceed.SubVector(offset, dataToProceed.Size());
+            var lastDataBlock = dataToProceed.SubVector(offset, dataToProceed.Size()) ?? new ByteVector();
             return VccLastDataBlock(lastDataBlock, MAC);
         }
 

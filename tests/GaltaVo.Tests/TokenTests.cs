@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -6,6 +7,7 @@ using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto.Digests;
 using Org.BouncyCastle.Security;
+using SolriLor;
 using Xunit;
 
 namespace GaltaVo.Tests
@@ -89,6 +91,41 @@ namespace GaltaVo.Tests
                 verifier.Init(false, entry.Certificate.GetPublicKey());
                 verifier.BlockUpdate(data, 0, data.Length);
                 Assert.True(verifier.VerifySignature(signature));
+            }
+        }
+
+        [Fact]
+        public void FindsASeparatelyBuiltPathAsAKey()
+        {
+            var paths = new HashSet<ByteVector> { new ByteVector(new byte[] { 0x3F, 0x00 }) };
+            Assert.Contains(new ByteVector(new byte[] { 0x3F, 0x00 }), paths);
+        }
+
+        [Fact]
+        public void VerifiesAChecksumOfWholeBlocksInCommandsThatFitTheirLengthByte()
+        {
+            var reader = new RecordingReader();
+            var key = new KSF_GOST28147(new KSF_GOST28147(1, KSFOption.GOST28147_ECB, Role.User, new ByteVector(new byte[] { 0x3F, 0x00 })), new Evrivex(reader.ReaderName, reader));
+            Assert.True(key.VerifyCryptographicChecksum(new ByteVector(248, 0x55), new ByteVector(4, 0x01)));
+            Assert.All(reader.Commands, command => Assert.Equal(5 + command[4], command.Length));
+        }
+
+        private class RecordingReader : ISmartCardReader
+        {
+            public readonly List<byte[]> Commands = new List<byte[]>();
+
+            public ByteVector CardATR => new ByteVector();
+
+            public string ReaderName => "Recording Reader";
+
+            public ByteVector TransmitAPDU(ByteVector request)
+            {
+                Commands.Add(request.ToByteArray());
+                return new ByteVector(new byte[] { 0x90, 0x00 });
+            }
+
+            public void Dispose()
+            {
             }
         }
     }

@@ -81,10 +81,14 @@ namespace SolriLor.Windows {
                 }
             }
             ByteVector apdu_out = this.TransmitAPDUT1(Request);
-            // A lone 61 xx or 6C xx status triggers one GET RESPONSE of length xx, and its reply
-            // is returned instead.
+            // A lone 61 xx status triggers one GET RESPONSE of length xx, and 6C xx resends the
+            // command with Le xx; that reply is returned instead.
             if (apdu_out.Size() == 2) {
-                if (apdu_out.Get(0) == 0x61 || apdu_out.Get(0) == 0x6c) {
+                if (apdu_out.Get(0) == 0x6c) {
+                    ByteVector apdu_in_2 = Request.SubVector(0, buffer_pos_lc);
+                    apdu_in_2.PushBack(apdu_out.Get(1));
+                    apdu_out = this.TransmitAPDUT1(apdu_in_2);
+                } else if (apdu_out.Get(0) == 0x61) {
                     ByteVector apdu_in_2 = new ByteVector((IEnumerable<byte>)new byte[] { 0x00, 0xC0, 0x00, 0x00, apdu_out.Get(1) });
                     apdu_out = this.TransmitAPDUT1(apdu_in_2);
                 }
