@@ -86,6 +86,8 @@ namespace GaltaVo.Tests
         {
             var signed = Call(CommonUtils, "signXml", "AKEvrivexStore", "SIGNATURE", "<root xmlns=\"urn:a\"><item>1</item></root>");
             Verify.Xml((string)signed["responseObject"], _services.Entry.Certificate);
+            var commented = Call(CommonUtils, "signXml", "AKEvrivexStore", "SIGNATURE", "<!-- note --><root>1</root>");
+            Assert.StartsWith("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"no\"?><!-- note --><root>1<ds:Signature", (string)commented["responseObject"]);
             var many = Call(CommonUtils, "signXmls", "AKEvrivexStore", "SIGNATURE", new[] { "<a>1</a>", "<p:b xmlns:p=\"urn:b\">2</p:b>" });
             Assert.Equal(2, many["responseObject"].Count());
             foreach (var xml in many["responseObject"])

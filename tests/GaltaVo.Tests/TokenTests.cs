@@ -95,6 +95,22 @@ namespace GaltaVo.Tests
         }
 
         [Fact]
+        public async Task KeepsTheNewCardPooledWhenTheSwappedOutOneIsReleased()
+        {
+            using (var token = new TestToken())
+            {
+                var swappedOut = await token.Device();
+                ((GaltaVo.Tests.Stubs.InMemoryPCSC)token.Pool.PCSCInterface).Readers[TestToken.ReaderName] = new GaltaVo.Tests.Stubs.InMemoryToken(TestToken.Pin, new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 });
+                using (var swappedIn = token.Pool.AcquireDevice(TestToken.ReaderName, CancellationToken.None))
+                {
+                    swappedOut.Dispose();
+                    using (var again = token.Pool.AcquireDevice(TestToken.ReaderName, CancellationToken.None))
+                        Assert.Same(swappedIn, again);
+                }
+            }
+        }
+
+        [Fact]
         public void FindsASeparatelyBuiltPathAsAKey()
         {
             var paths = new HashSet<ByteVector> { new ByteVector(new byte[] { 0x3F, 0x00 }) };

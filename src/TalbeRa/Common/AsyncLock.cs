@@ -20,7 +20,7 @@ namespace TalbeRa.Common
 
         public void Wait()
         {
-            this._semaphore.Wait(CancellationToken.None);
+            this.Wait(CancellationToken.None);
         }
 
         public void Wait(CancellationToken cancellationToken)

@@ -5,7 +5,8 @@ using Org.BouncyCastle.X509.Store;
 namespace TalbeRa.Common
 {
     /// <summary>
-    /// Parses DER or PEM certificate bytes with one shared BouncyCastle parser; empty input throws.
+    /// Parses DER or PEM certificate bytes with one shared BouncyCastle parser, one call at a time;
+    /// empty input throws.
     /// </summary>
     internal class CertificateParser
     {
@@ -17,7 +18,8 @@ namespace TalbeRa.Common
                 throw new ArgumentNullException(nameof(certificateBody));
 
             // Returns null rather than throwing when the bytes hold no certificate.
-            return _parser.ReadCertificate(certificateBody);
+            lock (_parser)
+                return _parser.ReadCertificate(certificateBody);
         }
     }
 }

@@ -34,9 +34,9 @@ namespace TalbeRa.Common
 
         private static string GetCachedId(string deviceId, string entryId)
         {
-            // The key joins the two ids with a dot. Ids that themselves contain dots can produce
-            // the same key, for example "a.b"+"c" and "a"+"b.c".
-            return deviceId + "." + entryId;
+            // The key joins the two ids with a dot, led by the device id's length, so ids that
+            // themselves contain dots, such as "a.b"+"c" and "a"+"b.c", keep apart.
+            return deviceId.Length + ":" + deviceId + "." + entryId;
         }
 		
 		/// <summary>
@@ -61,9 +61,9 @@ namespace TalbeRa.Common
                 // returns false.
                 if (!string.IsNullOrEmpty(deviceId) && !string.IsNullOrEmpty(entryId))
                 {
-                    // Set returns the value passed in, so this is true whenever no exception was
-                    // thrown.
-                    rv = _cache.Set(GetCachedId(deviceId, entryId), entry, GetDefaultMemoryCacheEntryOptions()) == entry;
+                    // Set returns the value passed in even when the full cache did not keep it,
+                    // so the entry is looked up again.
+                    rv = _cache.Set(GetCachedId(deviceId, entryId), entry, GetDefaultMemoryCacheEntryOptions()) == entry && _cache.TryGetValue(GetCachedId(deviceId, entryId), out _);
                 }
             }
             catch (Exception exc)

@@ -103,6 +103,7 @@ namespace TalbeRa.Common
                         {
                             // Gone device - remove and create new below
                             CancelAndRemoveLocked(rv);
+                            rv = null;
                         }
                         cancellationToken.ThrowIfCancellationRequested();
                     }
@@ -115,6 +116,12 @@ namespace TalbeRa.Common
                         dev = null;
                     }
                     cancellationToken.ThrowIfCancellationRequested();
+                }
+                catch (OperationCanceledException)
+                {
+                    // The count already taken for the caller is given back.
+                    rv?.Dispose();
+                    throw;
                 }
                 finally
                 {
@@ -254,9 +261,10 @@ namespace TalbeRa.Common
 
             // A null result from the factory is reported as OutOfMemoryException.
             DataSelectResult rv = dataSelectResultFactory() ?? throw new OutOfMemoryException();
-            DeviceReferenceList connectedDevices = await ListDevices(cancellationToken);
+            DeviceReferenceList connectedDevices = null;
             try
             {
+                connectedDevices = await ListDevices(cancellationToken);
                 if (connectedDevices != null && connectedDevices.Count > 0)
                 {
                     // DeviceId is matched first against the device Id and then against the reader
@@ -312,7 +320,7 @@ namespace TalbeRa.Common
             }
             finally
             {
-                connectedDevices.Dispose();
+                connectedDevices?.Dispose();
             }
             return rv;
         }
@@ -323,13 +331,14 @@ namespace TalbeRa.Common
         private void ReleaseDevice(DeviceReference what)
         {
             // This is called by DeviceReference when its count reaches zero, and removes the
-            // reader's entry from the pool.
+            // reader's entry from the pool unless a newer reference has taken its place.
             if (what == null || what.Value == null || string.IsNullOrEmpty(what.Value.ReaderName))
                 return;
 
             lock (_pool)
             {
-                _pool.Remove(what.Value.ReaderName);
+                if (_pool.TryGetValue(what.Value.ReaderName, out var pooled) && pooled == what)
+                    _pool.Remove(what.Value.ReaderName);
             }
         }
 		

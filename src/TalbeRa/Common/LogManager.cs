@@ -153,8 +153,8 @@ namespace TalbeRa.Common
 
                 foreach (var rule in global::NLog.LogManager.Configuration.LoggingRules)
                 {
-                    // Only enables levels from the given one upward; levels enabled earlier stay
-                    // on, so going from Debug to Error keeps Debug logged.
+                    // Levels below the given one are turned off, then those from it upward on.
+                    rule.DisableLoggingForLevels(LogLevel.Trace, LogLevel.Fatal);
                     for (int i = level.Ordinal; i <= LogLevel.Fatal.Ordinal; i++)
                     {
                         rule.EnableLoggingForLevel(orderedNamedList[i]);

@@ -92,11 +92,12 @@ namespace TalbeRa.Common
             // предварительно определив его размерность в битах
             BigInteger nonce        = BigIntegers.CreateRandomBigInteger(operationParameters.NonceBitLength, new SecureRandom());
             // Получаем строку запроса
-            byte[]     requestBytes = tspRequestGenerator.Generate(
+            TimeStampRequest tspRequest = tspRequestGenerator.Generate(
                 operationParameters.DigestParameters.Algorithm.Algorithm, 
                 digestValue, 
                 nonce
-            ).GetEncoded();
+            );
+            byte[]     requestBytes = tspRequest.GetEncoded();
 
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -128,7 +129,7 @@ namespace TalbeRa.Common
                 catch (OperationCanceledException xx)
                 {
                     // Проверяем сработал stopToken или таймаут
-                    if (xx.CancellationToken.Equals(cancellationToken))
+                    if (cancellationToken.IsCancellationRequested)
                         throw;
                     
                     // Сработал таймаут
@@ -140,12 +141,13 @@ namespace TalbeRa.Common
                 }
             }
             else
-                response = await _httpClient.PostAsync(operationParameters.ServiceUrl, content).ConfigureAwait(false);
+                response = await _httpClient.PostAsync(operationParameters.ServiceUrl, content, cancellationToken).ConfigureAwait(false);
 
             if (response == null)
                 throw new Exception("Failed to post request: " + operationParameters.ServiceUrl);
 
             var responseBytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
+            response.Dispose();
             if (responseBytes == null)
                 throw new Exception("Failed to read TSP response from: " + operationParameters.ServiceUrl);
 
@@ -156,6 +158,8 @@ namespace TalbeRa.Common
             // Status 0 means "granted". Every other status throws, including 1, "grantedWithMods".
             if (0 != tspResponse.Status)
                 throw new Exception(String.Format("Bad TSP response status: {0}", tspResponse.Status));
+            // The token must answer this request: its nonce, imprint and policy are checked.
+            tspResponse.Validate(tspRequest);
 
             // The same bytes are parsed again so the caller gets the raw ASN.1 TimeStampResp
             // rather than the TimeStampResponse wrapper.

@@ -15,9 +15,17 @@ namespace TalbeRa.Common
         /// <returns></returns>
         public static string GenerateUniqueIdentifier()
         {
-            // Ticks of local time. Two calls within one clock tick return the same string.
-            return DateTime.Now.Ticks.ToString();
+            // Ticks of local time; a call within the same clock tick as the last one takes the
+            // next number, so every string is new.
+            lock (_identifierLock)
+            {
+                _lastIdentifier = Math.Max(DateTime.Now.Ticks, _lastIdentifier + 1);
+                return _lastIdentifier.ToString();
+            }
         }
+
+        private static readonly object _identifierLock = new object();
+        private static long _lastIdentifier;
 
         /// <summary>
         /// Переводит массив байт в Hex-строку в верхнем регистре

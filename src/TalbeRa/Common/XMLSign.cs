@@ -63,7 +63,7 @@ namespace TalbeRa.Common
             {
                 /* Вставляем xml метку <?xml version="1.0"  encoding="utf-8"  standalone="no"?> */
                 XmlDeclaration newNode = xmlDoc.CreateXmlDeclaration("1.0", "UTF-8", "no");
-                xmlDoc.InsertBefore(newNode, xmlDoc.DocumentElement);
+                xmlDoc.InsertBefore(newNode, xmlDoc.FirstChild);
                 xmlDeclarationInserted = true;
             }
 
