@@ -73,13 +73,17 @@ namespace GaltaVo.Tests
         }
 
         [Fact]
-        public void SignsCmsAndNativeSignaturesThatTheCertificateVerifies()
+        public async System.Threading.Tasks.Task SignsCmsAndNativeSignaturesThatTheCertificateVerifies()
         {
-            var reply = Call("Sign", new { id = "4", profile = "TALBERA", data = Convert.ToBase64String(Data), isConvert = true, detach = false, isCert = true, hashType = 0 });
+            var stamp = await TalbeRa.Common.TimeStampClient.GetTspResponse(Data, new TalbeRa.Common.TimeStampClientParameters { ServiceUrl = _services.TimeStamps.Url }, System.Threading.CancellationToken.None);
+            var unsignattr = new[] { new { oid = "1.2.840.113549.1.9.16.2.14", value = Convert.ToBase64String(stamp.GetEncoded()), isBin = true } };
+            var reply = Call("Sign", new { id = "4", profile = "TALBERA", data = Convert.ToBase64String(Data), isConvert = true, detach = false, isCert = true, hashType = 0, unsignattr });
             Assert.Equal("CreatePKCS7", (string)reply["Function"]);
             var signed = new CmsSignedData(Convert.FromBase64String((string)reply["pkcs7"]));
             var signer = (SignerInformation)signed.GetSignerInfos().GetSigners().Cast<object>().Single();
             AssertSignedDigest(signer.GetSignature(), Gost3411(signer.GetEncodedSignedAttributes()));
+            var token = signer.UnsignedAttributes[new DerObjectIdentifier("1.2.840.113549.1.9.16.2.14")].AttrValues[0];
+            new Org.BouncyCastle.Tsp.TimeStampToken(new CmsSignedData(token.ToAsn1Object().GetEncoded())).Validate(_services.TimeStamps.Certificate);
 
             var native = Call("NativeSign", new { id = "5", profile = "TALBERA", data = Convert.ToBase64String(Data), isConvert = true });
             AssertSignedDigest(Convert.FromBase64String((string)native["response"]), Gost3411(Data));
@@ -107,6 +111,23 @@ namespace GaltaVo.Tests
                 Assert.Equal(HttpStatusCode.OK, response.StatusCode);
                 Assert.StartsWith("application/javascript", response.ContentType);
                 Assert.Equal(System.IO.File.ReadAllText("WebContent/csapi.js"), reader.ReadToEnd());
+            }
+        }
+
+        [Fact]
+        public void ServesAFolderFileWhoseUrlCarriesAQuery()
+        {
+            var server = new WebSocketSharp.Server.HttpServer(IPAddress.Loopback, 6130, false) { DocumentRootPath = "WebContent" };
+            server.OnGet += TalbeRa.ServiceCore.CS.HttpGetHandlerFactory.NewFolderHandler(TalbeRa.Common.LogManager.GetLog());
+            server.Start();
+            try
+            {
+                using (var response = (HttpWebResponse)WebRequest.Create("http://127.0.0.1:6130/csapi.js?v=2").GetResponse())
+                    Assert.StartsWith("application/javascript", response.ContentType);
+            }
+            finally
+            {
+                server.Stop();
             }
         }
 

@@ -55,6 +55,14 @@ namespace GaltaVo.Tests
         }
 
         [Fact]
+        public void RefusesAConnectionOverTls10()
+        {
+            using (var tcp = new System.Net.Sockets.TcpClient("127.0.0.1", 13579))
+            using (var tls = new System.Net.Security.SslStream(tcp.GetStream(), false, (sender, certificate, chain, errors) => true))
+                Assert.ThrowsAny<Exception>(() => tls.AuthenticateAsClient("127.0.0.1", null, System.Security.Authentication.SslProtocols.Tls, false));
+        }
+
+        [Fact]
         public void ListsActiveTokensAndTheSelectedKeyAndChangesLocale()
         {
             Assert.Equal("AKEvrivexStore", (string)Call(CommonUtils, "getActiveTokens")["responseObject"][0]);

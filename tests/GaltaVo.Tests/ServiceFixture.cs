@@ -44,7 +44,10 @@ namespace GaltaVo.Tests
             {
                 _socket = new WebSocket(url);
                 if (url.StartsWith("wss"))
+                {
                     _socket.SslConfiguration.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
+                    _socket.SslConfiguration.EnabledSslProtocols = System.Security.Authentication.SslProtocols.Tls12;
+                }
                 _socket.OnMessage += (sender, e) => _received.Add(e.Data);
                 _socket.Connect();
             }

@@ -73,6 +73,11 @@ namespace GaltaVo.Tests
                 var foreign = token.Issue(Org.BouncyCastle.X509.SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(foreignKey.GenerateKeyPair().Public));
                 Assert.False(await device.Value.ImportCertificate(TestToken.Pin, foreign.CertificateStructure.SignatureAlgorithm,
                     foreign.CertificateStructure.SubjectPublicKeyInfo.PublicKey.GetBytes(), TestToken.Gzip(foreign.GetEncoded()), CancellationToken.None));
+
+                var generated = await device.Value.GenerateEntry(TestToken.Pin, new AlgorithmIdentifier(new DerObjectIdentifier(TestToken.Rsa)), 2048, CancellationToken.None);
+                var own = token.Issue(new SubjectPublicKeyInfo(new AlgorithmIdentifier(Org.BouncyCastle.Asn1.Pkcs.PkcsObjectIdentifiers.RsaEncryption, DerNull.Instance), generated.PublicKeyBytes));
+                await Assert.ThrowsAnyAsync<System.Exception>(() => device.Value.ImportCertificate("000000", own.CertificateStructure.SignatureAlgorithm,
+                    generated.PublicKeyBytes, TestToken.Gzip(own.GetEncoded()), CancellationToken.None));
             }
         }
 

@@ -243,7 +243,8 @@ namespace TalbeRa.ServiceCore
         /// Stores the certificate beside the first map entry that has no certificate file yet and
         /// whose on-token public key equals publicKeyFromCertificate. The key must be encoded
         /// exactly as GenerateEntry encodes it. Returns true on the first write. Returns false if
-        /// no entry matches or the map cannot be read.
+        /// no entry matches or the map cannot be read; a failure on the matching entry, such as a
+        /// wrong PIN, is thrown.
         /// </summary>
         public override Task<bool> ImportCertificate(
             string pinCodeUTF8,
@@ -270,6 +271,7 @@ namespace TalbeRa.ServiceCore
                         foreach (var entry in entries)
                         {
                             cancellationToken.ThrowIfCancellationRequested();
+                            bool matched = false;
                             try
                             {
                                 var certificateFileName = mapFile.GetCertificateFileName(entry);
@@ -342,6 +344,7 @@ namespace TalbeRa.ServiceCore
                                 {
                                     continue;
                                 }
+                                matched = true;
 
                                 cancellationToken.ThrowIfCancellationRequested();
                                 // Login happens only once a matching slot is found, so the PIN is
@@ -380,7 +383,7 @@ namespace TalbeRa.ServiceCore
                             {
                                 throw;
                             }
-                            catch (Exception ex)
+                            catch (Exception ex) when (!matched)
                             {
                                 _logger.Error("Failed to import certificate: {0}, {1}", ex.Message, ex.StackTrace);
                             }
@@ -459,7 +462,7 @@ namespace TalbeRa.ServiceCore
                         var entries = mapFile.GetEntries();
                         // Ids are compared with DeviceEntry.IdEquals rather than plain string
                         // equality.
-                        var entryIdKey = entries.Where(item => DeviceEntry.IdEquals(entryId, item)).FirstOrDefault();
+                        var entryIdKey = entries?.Where(item => DeviceEntry.IdEquals(entryId, item)).FirstOrDefault();
                         if (!string.IsNullOrEmpty(entryIdKey))
                         {
                             try

@@ -77,7 +77,7 @@ namespace TalbeRa.ServiceCore
                     if (Options.SslKeyPair != null)
                     {
                         _websocketServer.SslConfiguration.ServerCertificate = Options.SslKeyPair.Certificate;
-                        _websocketServer.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12;
+                        _websocketServer.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
                     }
 
                     _websocketServer.Start();

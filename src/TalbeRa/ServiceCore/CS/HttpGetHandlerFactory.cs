@@ -27,7 +27,7 @@ namespace TalbeRa.ServiceCore.CS
                 throw new ArgumentNullException(nameof(logger));
 
             // Captured by the returned handler, so the cache and failure flag persist across
-            // requests and are shared by concurrent ones.
+            // requests and are shared by concurrent ones; each request reads into its own buffer.
             bool cacheAttemptFailed = false;
             byte[] fileContents = null;
 
@@ -39,18 +39,23 @@ namespace TalbeRa.ServiceCore.CS
                 {
                     // With caching on, a read is tried only once: after one failure every later
                     // request gets a 500 without retrying the file.
-                    if (cacheFileContents == false || (fileContents == null && cacheAttemptFailed == false))
+                    byte[] contents = fileContents;
+                    if (cacheFileContents == false || (contents == null && cacheAttemptFailed == false))
                     {
-                        if (args.TryReadFile(fileName, out fileContents) == false)
+                        if (args.TryReadFile(fileName, out contents) == false)
                         {
                             logger.Error("SingleTextFileHandler failed to read file: {0}", fileName);
-                            fileContents = null;
+                            contents = null;
                             cacheAttemptFailed = true;
+                        }
+                        else if (cacheFileContents)
+                        {
+                            fileContents = contents;
                         }
                     }
 
                     // Covers both a failed read now and a cached earlier failure.
-                    if (fileContents == null)
+                    if (contents == null)
                     {
                         res.StatusCode = (int)global::WebSocketSharp.Net.HttpStatusCode.InternalServerError;
                         return;
@@ -59,7 +64,7 @@ namespace TalbeRa.ServiceCore.CS
                     res.ContentType = mimeContentType;
                     res.ContentEncoding = Encoding.UTF8;
                     res.StatusCode = (int)global::WebSocketSharp.Net.HttpStatusCode.OK;
-                    res.WriteContent(fileContents);
+                    res.WriteContent(contents);
                 }
             };
         }
@@ -80,9 +85,9 @@ namespace TalbeRa.ServiceCore.CS
                 var req = args.Request;
                 var res = args.Response;
 
-                // RawUrl keeps any query string, so a path with "?" reaches TryReadFile unchanged
-                // and the suffix checks below may not match.
-                var httpPath = req.RawUrl;
+                // The path without the query string, so "?" parameters neither reach TryReadFile
+                // nor the suffix checks below.
+                var httpPath = req.Url.AbsolutePath;
 
                 if (httpPath == "/")
                 {

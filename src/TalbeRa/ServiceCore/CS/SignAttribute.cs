@@ -106,17 +106,18 @@ namespace TalbeRa.ServiceCore.CS
                                     throw new System.Exception("CMS attribute value must be binary: " + signAttribute.ObjectId);
                                 }
 
-                                // The bytes must parse as a full TimeStampResp. If the DER is
-                                // malformed, the parser throws here, before the null check below.
-                                asn1Encodable = TimeStampResp.GetInstance(new Asn1InputStream(System.Convert.FromBase64String(signAttribute.Value.ToObject<string>())).ReadObject());
+                                // The bytes must parse as a full TimeStampResp, whose token is the
+                                // value. If the DER is malformed, the parser throws here; a
+                                // response without a token fails the null check below.
+                                asn1Encodable = TimeStampResp.GetInstance(new Asn1InputStream(System.Convert.FromBase64String(signAttribute.Value.ToObject<string>())).ReadObject()).TimeStampToken;
                                 break;
                             }
                         default:
                             throw new System.Exception("CMS attribute not supported: " + signAttribute.ObjectId);
                     }
 
-                    // This check guards against a case that leaves asn1Encodable unset; each
-                    // branch above assigns it or throws.
+                    // This check guards against a case that leaves asn1Encodable unset, such as a
+                    // timestamp response that carries no token.
                     if (asn1Encodable == null)
                     {
                         throw new System.Exception("Failed to decode CMS attribute value: " + signAttribute.ObjectId);
@@ -163,10 +164,10 @@ namespace TalbeRa.ServiceCore.CS
                 throw new System.Exception("Failed to encode attribute object identifier", e);
             }
 
-            Asn1Encodable attrvalue = null;
+            Asn1Encodable attrvalue = DerNull.Instance;
 
-            // If Value is C# null (the property was absent), attrvalue stays null and is passed to
-            // DerSet as is. A JSON null token becomes DER NULL instead.
+            // If Value is C# null (the property was absent), attrvalue stays DER NULL, as a JSON
+            // null token does.
             if (attr.Value != null)
             {
                 switch (attr.Value.Type)

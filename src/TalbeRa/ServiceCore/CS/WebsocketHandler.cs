@@ -208,7 +208,7 @@ namespace TalbeRa.ServiceCore.CS
             }
             catch (Exception ex)
             {
-                _logger.Info("HandleMessageJson() failed: {0}: {1}: {2}", decodedRequest.Function, ex.Message, ex.StackTrace);
+                _logger.Info("HandleMessageJson() failed: {0}: {1}: {2}", decodedRequest?.Function, ex.Message, ex.StackTrace);
                 return await EncodeErrorResponse(ex.Message, 500, decodedRequest, false);
             }
 
@@ -610,6 +610,8 @@ namespace TalbeRa.ServiceCore.CS
                 rv = await dataSelector.Select(
                     new IDataSelector.SelectParameters { Mode = DataSelectorMode.DefaultDeviceEntryWithPin, 
                     Source = dataProvider }, cancellationToken);
+                if (cancellationToken.IsCancellationRequested)
+                    rv?.Dispose();
                 cancellationToken.ThrowIfCancellationRequested();
 
                 if (rv != null)

@@ -512,13 +512,9 @@ namespace TalbeRa.ServiceCore.NCA
                 }
                 foreach (WebsocketHandlerKNcaBasicsGenerateCsrArgsParam param in generateCsrConfig.Params)
                 {
-                    // The requested signature algorithm OID is given to key generation before it
-                    // is checked against the switch below. An unsupported OID can therefore fail
-                    // only after a key has been generated.
+                    // The requested signature algorithm OID is checked against the switch below
+                    // before it is given to key generation, so an unsupported OID leaves no key.
                     AlgorithmIdentifier signatureAlgorithm = new AlgorithmIdentifier(new DerObjectIdentifier(param.Algorithm), DerNull.Instance);
-
-                    DeviceEntry newEntry = await selected.DeviceContext.Value.GenerateEntry(selected.PINCode, signatureAlgorithm, param.Length, cancellationToken).ConfigureAwait(false);
-                    cancellationToken.ThrowIfCancellationRequested();
 
                     // Maps each supported signature OID to the matching public key algorithm and
                     // parameters for SubjectPublicKeyInfo. For example, 1.2.840.113549.1.1.11 maps
@@ -546,6 +542,10 @@ namespace TalbeRa.ServiceCore.NCA
                         default:
                             throw new ArgumentException("Not supported signature OID: " + signatureAlgorithm.Algorithm.Id);
                     }
+
+                    DeviceEntry newEntry = await selected.DeviceContext.Value.GenerateEntry(selected.PINCode, signatureAlgorithm, param.Length, cancellationToken).ConfigureAwait(false);
+                    cancellationToken.ThrowIfCancellationRequested();
+
                     SubjectPublicKeyInfo subjectPublicKeyInfo = new SubjectPublicKeyInfo(keyAlgorithm, newEntry.PublicKeyBytes);
                     CertificationRequestInfo requestInfo = new CertificationRequestInfo(subject, subjectPublicKeyInfo, csrAttributes);
                     // The DER encoding of CertificationRequestInfo is what gets digested and
