@@ -99,11 +99,11 @@ namespace GaltaVo
 
             DataSelectResult result = null;
             ISelectionWindow selectWindow = null;
+            // Captured so a late cancellation or the finally block clears only this call's marker
+            // and not the marker of a selection started after this one ended.
+            string expectedEntrySelectHandlerId = _entrySelectHandlerId;
             try
             {
-                // Captured so a late cancellation clears only this call's marker and not the
-                // marker of a selection started after this one ended.
-                string expectedEntrySelectHandlerId = _entrySelectHandlerId;
                 using var registeredCancellation = cancellationToken.Register(() =>
                 {
                     // The callback runs synchronously on the thread that cancels the token, so the
@@ -176,8 +176,8 @@ namespace GaltaVo
             }
             finally
             {
-                // The finally block runs on every path, so the busy marker is always released
-                // here, even when the cancellation callback has already cleared it.
+                // The finally block runs on every path, so this call's busy marker is released
+                // here, unless the cancellation callback cleared it and a new selection took over.
                 using (await _lock.AcquireLockAsync().ConfigureAwait(false))
                 {
                     if (selectWindow?.DoneTask is not null && !selectWindow.DoneTask.IsCompleted)
@@ -185,7 +185,10 @@ namespace GaltaVo
                         Application.Current?.Dispatcher?.Invoke(selectWindow.Cancel);
                         selectWindow = null;
                     }
-                    _entrySelectHandlerId = string.Empty;
+                    if (expectedEntrySelectHandlerId.Equals(_entrySelectHandlerId))
+                    {
+                        _entrySelectHandlerId = string.Empty;
+                    }
                 }
             }
             return result;
@@ -305,8 +308,13 @@ namespace GaltaVo
             }
 
             _logger.Error(str);
-            WindowMessageBox.CreateErrorExtra(null, "rkErrorUnhandled", "rkErrorAppClose").ShowDialog();
-            Current.Shutdown(-2);
+            // The handler may run on a pool or finalizer thread; the dialog and the shutdown belong
+            // to the UI thread.
+            Current?.Dispatcher?.Invoke(() =>
+            {
+                WindowMessageBox.CreateErrorExtra(null, "rkErrorUnhandled", "rkErrorAppClose").ShowDialog();
+                Current.Shutdown(-2);
+            });
         }
 
         /// <summary>
@@ -489,7 +497,7 @@ namespace GaltaVo
             ForceClose = true;
         }
 
-        private async void Application_Exit(object sender, ExitEventArgs e)
+        private void Application_Exit(object sender, ExitEventArgs e)
         {
             // Only the instance that owns the named event tears down the tray, handlers and
             // service; a rejected second instance only flushes the log.
@@ -502,7 +510,9 @@ namespace GaltaVo
 
                 _notifyIcon?.Dispose();
                 _mainWindow = null;
-                await StopServicePoolAsync();
+                // Waited for on the pool, so the services stop and the log is written before the
+                // process ends.
+                Task.Run(() => StopServicePoolAsync()).GetAwaiter().GetResult();
                 _logger.Info($"Done: {e.ApplicationExitCode}");
             }
             LogManager.Flush();

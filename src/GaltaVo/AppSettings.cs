@@ -265,10 +265,12 @@ namespace GaltaVo {
         }
         /// <summary>
         /// Changing the language elsewhere in the app marks the settings dirty. Setting the same
-        /// culture again clears the flag.
+        /// culture again leaves the flag as it was.
         /// </summary>
         private void OnLanguageChanged(object sender, LanguageChangedEventArgs e) {
-            _isModified = !e.NewCulture.Equals(e.OldCulture);
+            if (!e.NewCulture.Equals(e.OldCulture)) {
+                _isModified = true;
+            }
         }
         #endregion
 

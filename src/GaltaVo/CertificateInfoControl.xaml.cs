@@ -355,6 +355,17 @@ namespace GaltaVo
             }
         }
 
+        /// <summary>
+        /// Unloaded removed the handler, so a control loaded again listens anew (once) and takes up
+        /// a language changed meanwhile.
+        /// </summary>
+        private void CustomCertificateInfoControl_Loaded(object sender, RoutedEventArgs e)
+        {
+            WeakEventManager<Languages, LanguageChangedEventArgs>.RemoveHandler(null, "LanguageChanged", LanguageChanged);
+            WeakEventManager<Languages, LanguageChangedEventArgs>.AddHandler(null, "LanguageChanged", LanguageChanged);
+            UpdateDisplayed();
+        }
+
         private void CustomCertificateInfoControl_Unloaded(object sender, RoutedEventArgs e)
         {
             WeakEventManager<Languages, LanguageChangedEventArgs>.RemoveHandler(null, "LanguageChanged", LanguageChanged);
