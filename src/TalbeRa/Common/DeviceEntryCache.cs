@@ -63,7 +63,8 @@ namespace TalbeRa.Common
                 {
                     // Set returns the value passed in even when the full cache did not keep it,
                     // so the entry is looked up again.
-                    rv = _cache.Set(GetCachedId(deviceId, entryId), entry, GetDefaultMemoryCacheEntryOptions()) == entry && _cache.TryGetValue(GetCachedId(deviceId, entryId), out _);
+                    string cachedId = GetCachedId(deviceId, entryId);
+                    rv = _cache.Set(cachedId, entry, GetDefaultMemoryCacheEntryOptions()) == entry && _cache.TryGetValue(cachedId, out _);
                 }
             }
             catch (Exception exc)

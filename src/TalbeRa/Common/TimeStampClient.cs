@@ -126,7 +126,7 @@ namespace TalbeRa.Common
                             response = await _httpClient.PostAsync(operationParameters.ServiceUrl, content, linkedCTS.Token).ConfigureAwait(false);
                     }
                 }
-                catch (OperationCanceledException xx)
+                catch (OperationCanceledException)
                 {
                     // Проверяем сработал stopToken или таймаут
                     if (cancellationToken.IsCancellationRequested)
