@@ -29,27 +29,27 @@ namespace SolriLor
         /// </summary>
         public Role GetAccessRequirementRead()
         {
-            return (Role)GetSecurityAttribute(0);
+            return (Role)GetSecurityAttribute((byte)FileSecurityAttribute.Read);
         }
 
         public Role GetAccessRequirementUpdate()
         {
-            return (Role)GetSecurityAttribute(1);
+            return (Role)GetSecurityAttribute((byte)FileSecurityAttribute.Update);
         }
 
         public Role GetAccessRequirementActivate()
         {
-            return (Role)GetSecurityAttribute(4);
+            return (Role)GetSecurityAttribute((byte)FileSecurityAttribute.Activate);
         }
 
         public Role GetAccessRequirementDeactivate()
         {
-            return (Role)GetSecurityAttribute(3);
+            return (Role)GetSecurityAttribute((byte)FileSecurityAttribute.Deactivate);
         }
 
         public Role GetAccessRequirementDelete()
         {
-            return (Role)GetSecurityAttribute(6);
+            return (Role)GetSecurityAttribute((byte)FileSecurityAttribute.Delete);
         }
 
         /// <summary>
@@ -58,27 +58,27 @@ namespace SolriLor
         /// </summary>
         public void SetAccessRequirementRead(Role newRequirement)
         {
-            SetSecurityAttribute(0, (byte)newRequirement);
+            SetSecurityAttribute((byte)FileSecurityAttribute.Read, (byte)newRequirement);
         }
 
         public void SetAccessRequirementUpdate(Role newRequirement)
         {
-            SetSecurityAttribute(1, (byte)newRequirement);
+            SetSecurityAttribute((byte)FileSecurityAttribute.Update, (byte)newRequirement);
         }
 
         public void SetAccessRequirementActivate(Role newRequirement)
         {
-            SetSecurityAttribute(4, (byte)newRequirement);
+            SetSecurityAttribute((byte)FileSecurityAttribute.Activate, (byte)newRequirement);
         }
 
         public void SetAccessRequirementDeactivate(Role newRequirement)
         {
-            SetSecurityAttribute(3, (byte)newRequirement);
+            SetSecurityAttribute((byte)FileSecurityAttribute.Deactivate, (byte)newRequirement);
         }
 
         public void SetAccessRequirementDelete(Role newRequirement)
         {
-            SetSecurityAttribute(6, (byte)newRequirement);
+            SetSecurityAttribute((byte)FileSecurityAttribute.Delete, (byte)newRequirement);
         }
     }
 }

@@ -15,8 +15,8 @@ namespace SolriLor.Windows {
             List<string> ListReaders = new List<string>();
             // The task is completed up front with the same list object, so names added below are
             // still seen through it. Everything runs synchronously.
-            TaskCompletionSource<List<string>> List = new TaskCompletionSource<List<string>>();
-            List.SetResult(ListReaders);
+            TaskCompletionSource<List<string>> Result = new TaskCompletionSource<List<string>>();
+            Result.SetResult(ListReaders);
 
             UInt32 ListSize = 0;
             if (this.Context == IntPtr.Zero) {
@@ -31,23 +31,23 @@ namespace SolriLor.Windows {
                 this.EstablishContext(SCOPE.User);
                 ReturnCode = NativeMethods.SCardListReaders(this.Context, null, null, ref ListSize);
             }
-            if (ReturnCode != 0) {
+            if (ReturnCode != SCARD_S_SUCCESS) {
                 // No readers attached yields an empty list rather than an error.
                 if (ReturnCode == WinSCard.SCARD_E_NO_READERS_AVAILABLE) {
-                    return List.Task;
+                    return Result.Task;
                 }
                 throw new WinSCardException(ReturnCode, "SCardListReaders:size");
             }
-            byte[] List2 = new byte[(int)ListSize];
-            ReturnCode = NativeMethods.SCardListReaders(this.Context, null, List2, ref ListSize);
-            if (ReturnCode != 0) {
+            byte[] ReaderNamesBuffer = new byte[ListSize];
+            ReturnCode = NativeMethods.SCardListReaders(this.Context, null, ReaderNamesBuffer, ref ListSize);
+            if (ReturnCode != SCARD_S_SUCCESS) {
                 throw new WinSCardException(ReturnCode, "SCardListReaders:value");
             }
             List<char> ReaderName = new List<char>();
             // The buffer holds NUL-separated names ending in a double NUL, and empty segments are
             // skipped. For example, "A\0B\0\0" gives ["A", "B"]. Each byte becomes one char.
-            for (int i = 0; (long)i < (long)((ulong)ListSize); i++) {
-                char c = (char)List2[i];
+            for (int i = 0; i < ListSize; i++) {
+                char c = (char)ReaderNamesBuffer[i];
                 if (c == '\0') {
                     if (ReaderName.Count > 0) {
                         ListReaders.Add(new string(ReaderName.ToArray()));
@@ -60,7 +60,7 @@ namespace SolriLor.Windows {
             if (ReaderName.Count > 0) {
                 ListReaders.Add(new string(ReaderName.ToArray()));
             }
-            return List.Task;
+            return Result.Task;
         }
 
         /// <summary>
@@ -101,7 +101,7 @@ namespace SolriLor.Windows {
         const SCOPE EstablishContextScope = SCOPE.User;
         private void EstablishContext(SCOPE Scope = SCOPE.User) {
             int ReturnCode = NativeMethods.SCardEstablishContext((uint)Scope, IntPtr.Zero, IntPtr.Zero, out this.Context);
-            if (ReturnCode != 0) {
+            if (ReturnCode != SCARD_S_SUCCESS) {
                 throw new WinSCardException(ReturnCode, "SCardEstablishContext");
             }
         }
@@ -114,7 +114,7 @@ namespace SolriLor.Windows {
             // The handle is cleared before the result is checked, so a failed release is not
             // retried and the next use establishes a new context.
             this.Context = IntPtr.Zero;
-            if (ReturnCode != 0) {
+            if (ReturnCode != SCARD_S_SUCCESS) {
                 throw new WinSCardException(ReturnCode, "SCardReleaseContext");
             }
         }

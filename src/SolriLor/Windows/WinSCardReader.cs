@@ -9,9 +9,9 @@ namespace SolriLor.Windows {
         private IntPtr Card = IntPtr.Zero;
         private IntPtr Protocol = IntPtr.Zero;
         public WinSCardReader(IntPtr Context, string readerName) {
-            int ReturnCode = NativeMethods.SCardConnect(Context, readerName, 2U, 3U, ref this.Card, ref this.Protocol);
+            int ReturnCode = NativeMethods.SCardConnect(Context, readerName, (uint)SHARE.Shared, (uint)PROTOCOL.T0orT1, ref this.Card, ref this.Protocol);
 
-            if (ReturnCode != 0) {
+            if (ReturnCode != WinSCard.SCARD_S_SUCCESS) {
                 throw new WinSCardException(ReturnCode, "SCardConnect");
             }
             this.ReaderName = readerName;
@@ -24,7 +24,7 @@ namespace SolriLor.Windows {
             uint AtrSize = 32U;
             byte[] Atr = new byte[AtrSize];
             ReturnCode = NativeMethods.SCardStatus(this.Card, Reader, ref ReaderSize, ref CardState, ref Protocol, Atr, ref AtrSize);
-            if (ReturnCode != 0) {
+            if (ReturnCode != WinSCard.SCARD_S_SUCCESS) {
                 throw new WinSCardException(ReturnCode, "SCardStatus");
             }
             this.CardATR = new ByteVector(Atr.Take((int)AtrSize));
@@ -43,7 +43,7 @@ namespace SolriLor.Windows {
         public ByteVector TransmitAPDU(ByteVector request) {
             // A negotiated protocol of 1 takes the path with the length fix and GET RESPONSE. Any
             // other value is sent unchanged.
-            if (((IntPtr)Protocol).ToInt32() != 1) {
+            if (Protocol.ToInt32() != (int)PROTOCOL.T0) {
                 return this.TransmitAPDUT1(request);
             }
             return this.TransmitAPDUT0(request);
@@ -57,7 +57,7 @@ namespace SolriLor.Windows {
             if (this.Card == IntPtr.Zero) {
                 return;
             }
-            NativeMethods.SCardDisconnect(this.Card, 0);
+            NativeMethods.SCardDisconnect(this.Card, (int)DISCONNECT.Leave);
             this.Card = IntPtr.Zero;
         }
         ~WinSCardReader() {
@@ -89,7 +89,7 @@ namespace SolriLor.Windows {
                     apdu_in_2.PushBack(apdu_out.Get(1));
                     apdu_out = this.TransmitAPDUT1(apdu_in_2);
                 } else if (apdu_out.Get(0) == 0x61) {
-                    ByteVector apdu_in_2 = new ByteVector((IEnumerable<byte>)new byte[] { 0x00, 0xC0, 0x00, 0x00, apdu_out.Get(1) });
+                    ByteVector apdu_in_2 = new ByteVector(new byte[] { 0x00, 0xC0, 0x00, 0x00, apdu_out.Get(1) });
                     apdu_out = this.TransmitAPDUT1(apdu_in_2);
                 }
             }
@@ -98,17 +98,17 @@ namespace SolriLor.Windows {
 
         public ByteVector TransmitAPDUT1(ByteVector request) {
             SCard_IO_Request sCard_IO = new SCard_IO_Request {
-                m_dwProtocol = (uint)((IntPtr)this.Protocol).ToInt32(),
+                m_dwProtocol = (uint)this.Protocol.ToInt32(),
                 m_cbPciLength = 8u
             };
             // Room for 256 data bytes plus the two status bytes.
             uint pcbRecvLength = 258u;
-            byte[] array = new byte[(int)pcbRecvLength];
-            int num = NativeMethods.SCardTransmit(this.Card, ref sCard_IO, request.ToByteArray(), (uint)request.Size(), IntPtr.Zero, array, ref pcbRecvLength);
-            if (num == 0) {
-                return new ByteVector(array.Take((int)pcbRecvLength));
+            byte[] Response = new byte[pcbRecvLength];
+            int ReturnCode = NativeMethods.SCardTransmit(this.Card, ref sCard_IO, request.ToByteArray(), (uint)request.Size(), IntPtr.Zero, Response, ref pcbRecvLength);
+            if (ReturnCode == WinSCard.SCARD_S_SUCCESS) {
+                return new ByteVector(Response.Take((int)pcbRecvLength));
             }
-            throw new WinSCardException(num, "SCardTransmit");
+            throw new WinSCardException(ReturnCode, "SCardTransmit");
         }
     }
 }
