@@ -13,9 +13,9 @@ namespace SolriLor
 		/// </summary>
 		private static readonly ByteVector[] evrivexATRPrefixes =
 		{
-			new ByteVector((IEnumerable<byte>)new byte[] { 0x3B, 0x88, 0x01, 0x4B, 0x41, 0x5A, 0x54, 0x4F, 0x4B, 0x45, 0x4E, 0x82 }),
-			new ByteVector((IEnumerable<byte>)new byte[] { 0x3B, 0x98, 0x96, 0x00, 0x4B, 0x41, 0x5A, 0x54, 0x4F, 0x4B, 0x45, 0x4E }),
-			new ByteVector((IEnumerable<byte>)new byte[] { 0x3B, 0x88, 0x80, 0x01, 0x4B, 0x54, 0x53, 0x43, 0x77, 0x81, 0x83, 0x20, 0x53 })
+			new ByteVector(new byte[] { 0x3B, 0x88, 0x01, 0x4B, 0x41, 0x5A, 0x54, 0x4F, 0x4B, 0x45, 0x4E, 0x82 }),
+			new ByteVector(new byte[] { 0x3B, 0x98, 0x96, 0x00, 0x4B, 0x41, 0x5A, 0x54, 0x4F, 0x4B, 0x45, 0x4E }),
+			new ByteVector(new byte[] { 0x3B, 0x88, 0x80, 0x01, 0x4B, 0x54, 0x53, 0x43, 0x77, 0x81, 0x83, 0x20, 0x53 })
 		};
 
 		protected string Name;
@@ -143,13 +143,13 @@ namespace SolriLor
 		/// </summary>
 		public int CheckLoginAttemptsLeftCount(Role authRole)
 		{
-			ByteVector reset_rtries_command = new ByteVector(4);
-			reset_rtries_command.PushBack(0x00);
-			reset_rtries_command.PushBack(0x20);
-			reset_rtries_command.PushBack(0x00);
-			reset_rtries_command.PushBack((byte)authRole);
+			ByteVector check_retries_command = new ByteVector(4);
+			check_retries_command.PushBack(0x00);
+			check_retries_command.PushBack(0x20);
+			check_retries_command.PushBack(0x00);
+			check_retries_command.PushBack((byte)authRole);
 
-			var resp = SendCommandWithoutErrorCheck(reset_rtries_command);
+			var resp = SendCommandWithoutErrorCheck(check_retries_command);
 
 			int sw2 = resp.PopBackUnsigned();
 			int sw1 = resp.PopBackUnsigned();
@@ -304,33 +304,33 @@ namespace SolriLor
 
 		public void ReadDeviceSystemStatus()
 		{
-			ByteVector read_device_identification_command = new ByteVector(5);
-			read_device_identification_command.PushBack(0x00);
-			read_device_identification_command.PushBack(0xCA);
-			read_device_identification_command.PushBack(0x01);
-			read_device_identification_command.PushBack(0x83);
-			read_device_identification_command.PushBack(0x04);
+			ByteVector read_device_system_status_command = new ByteVector(5);
+			read_device_system_status_command.PushBack(0x00);
+			read_device_system_status_command.PushBack(0xCA);
+			read_device_system_status_command.PushBack(0x01);
+			read_device_system_status_command.PushBack(0x83);
+			read_device_system_status_command.PushBack(0x04);
 
-			DeviceSystemStatus = SendCommand(read_device_identification_command);
+			DeviceSystemStatus = SendCommand(read_device_system_status_command);
 		}
 
 		public void ReadDeviceID()
 		{
-			ByteVector read_device_identification_command = new ByteVector(5);
-			read_device_identification_command.PushBack(0x00);
-			read_device_identification_command.PushBack(0xCA);
-			read_device_identification_command.PushBack(0x01);
-			read_device_identification_command.PushBack(0x81);
-			read_device_identification_command.PushBack(0x08);
+			ByteVector read_device_id_command = new ByteVector(5);
+			read_device_id_command.PushBack(0x00);
+			read_device_id_command.PushBack(0xCA);
+			read_device_id_command.PushBack(0x01);
+			read_device_id_command.PushBack(0x81);
+			read_device_id_command.PushBack(0x08);
 
-			DeviceID = SendCommand(read_device_identification_command);
+			DeviceID = SendCommand(read_device_id_command);
 		}
 
 
 
 		public ByteVector SelectFileSystemObject(ByteVector fsoName)
 		{
-			ByteVector rootFolder = new ByteVector((IEnumerable<byte>)new byte[] { 0x3F, 0x00 });
+			ByteVector rootFolder = new ByteVector(new byte[] { 0x3F, 0x00 });
 
 			// An empty name or 3F00 goes to the root select, which uses P1 0x00 with a file ID.
 			// Every other name is selected by path (P1 0x08) with the 3F00 prefix left implicit.
@@ -357,7 +357,7 @@ namespace SolriLor
 		/// </summary>
 		public ByteVector SelectFileSystemObjectIfExists(ByteVector fsoName)
 		{
-			ByteVector rootFolder = new ByteVector((IEnumerable<byte>)new byte[] { 0x3F, 0x00 });
+			ByteVector rootFolder = new ByteVector(new byte[] { 0x3F, 0x00 });
 
 			if (fsoName.Size() == 0 || rootFolder.Equals(fsoName))
 				return SelectRootFolder();
@@ -627,21 +627,21 @@ namespace SolriLor
 
 			// Unlike the key-pair generators, this command does not carry ksfID, so it acts on the
 			// card's current state and not on a named file.
-			ByteVector generate_aes_key_params_command = new ByteVector(4);
-			generate_aes_key_params_command.PushBack(0x00);
-			generate_aes_key_params_command.PushBack(0xDA);
-			generate_aes_key_params_command.PushBack(0x01);
-			generate_aes_key_params_command.PushBack(0x65);
+			ByteVector generate_gost28147_key_command = new ByteVector(4);
+			generate_gost28147_key_command.PushBack(0x00);
+			generate_gost28147_key_command.PushBack(0xDA);
+			generate_gost28147_key_command.PushBack(0x01);
+			generate_gost28147_key_command.PushBack(0x65);
 
-			SendCommand(generate_aes_key_params_command);
+			SendCommand(generate_gost28147_key_command);
 		}
 
 		public void ImportGOST28147Key(byte ksfID, KSFOption option, ByteVector rawKey, Role owner)
 		{
 			CreateGOST28147Key(ksfID, option, owner);
 
-			var aesKeyKSF = SelectKSF(KSFType.GOST28147, ksfID);
-			aesKeyKSF.WriteKSFData(rawKey);
+			var keyKSF = SelectKSF(KSFType.GOST28147, ksfID);
+			keyKSF.WriteKSFData(rawKey);
 		}
 
 
@@ -652,8 +652,8 @@ namespace SolriLor
 		public void CreateCertificateFile(byte ksfID, long certSize, Role owner)
 		{
 			var path = GetDefaultFolderByKSFType(KSFType.CERT);
-			KSF_CERT cerf = new KSF_CERT(ksfID, certSize, owner, path);
-			CreateFileSystemObject(cerf.BuildTLV());
+			KSF_CERT cert = new KSF_CERT(ksfID, certSize, owner, path);
+			CreateFileSystemObject(cert.BuildTLV());
 		}
 
 
@@ -705,25 +705,25 @@ namespace SolriLor
 		{
 			// Sets up the hash context; it must be sent before any data blocks. The following 9
 			// bytes are Lc, matching the 9-byte TLV body.
-			ByteVector create_gost34311_ksf_command = new ByteVector(11);
-			create_gost34311_ksf_command.PushBack(0x00); // cla
-			create_gost34311_ksf_command.PushBack(0x22); // ins
-			create_gost34311_ksf_command.PushBack(0x41); // p1
-			create_gost34311_ksf_command.PushBack(0xAA); // p2
-			create_gost34311_ksf_command.PushBack(0x09); // TLV-encapsulated DER of strucure. here and below are its components
-			create_gost34311_ksf_command.PushBack(0x95);
-			create_gost34311_ksf_command.PushBack(0x01);
-			create_gost34311_ksf_command.PushBack(0x40);
-			create_gost34311_ksf_command.PushBack(0x80);
-			create_gost34311_ksf_command.PushBack(0x01);
+			ByteVector set_hash_params_command = new ByteVector(11);
+			set_hash_params_command.PushBack(0x00); // cla
+			set_hash_params_command.PushBack(0x22); // ins
+			set_hash_params_command.PushBack(0x41); // p1
+			set_hash_params_command.PushBack(0xAA); // p2
+			set_hash_params_command.PushBack(0x09); // TLV-encapsulated DER of strucure. here and below are its components
+			set_hash_params_command.PushBack(0x95);
+			set_hash_params_command.PushBack(0x01);
+			set_hash_params_command.PushBack(0x40);
+			set_hash_params_command.PushBack(0x80);
+			set_hash_params_command.PushBack(0x01);
 			// Output-size field is fixed at zero for this algorithm; the 2012 variant passes
 			// hashSize here instead.
-			create_gost34311_ksf_command.PushBack(0x00);
-			create_gost34311_ksf_command.PushBack(0x8B);
-			create_gost34311_ksf_command.PushBack(0x01);
-			create_gost34311_ksf_command.PushBack((byte)hashParam);
+			set_hash_params_command.PushBack(0x00);
+			set_hash_params_command.PushBack(0x8B);
+			set_hash_params_command.PushBack(0x01);
+			set_hash_params_command.PushBack((byte)hashParam);
 
-			SendCommand(create_gost34311_ksf_command);
+			SendCommand(set_hash_params_command);
 
 			int i = 0;
 			int numMessageBytes = dataToHash.Size();
@@ -742,23 +742,23 @@ namespace SolriLor
 
 		public ByteVector HashDataGOST3411y12(ByteVector dataToHash, GOST3411y12Size hashSize, GOST3411y12Param hashParam)
 		{
-			ByteVector create_gost34311_ksf_command = new ByteVector(11);
-			create_gost34311_ksf_command.PushBack(0x00); // cla
-			create_gost34311_ksf_command.PushBack(0x22); // ins
-			create_gost34311_ksf_command.PushBack(0x41); // p1
-			create_gost34311_ksf_command.PushBack(0xAA); // p2
-			create_gost34311_ksf_command.PushBack(0x09); // TLV-encapsulated DER of strucure. here and below are its components
-			create_gost34311_ksf_command.PushBack(0x95);
-			create_gost34311_ksf_command.PushBack(0x01);
-			create_gost34311_ksf_command.PushBack(0x40);
-			create_gost34311_ksf_command.PushBack(0x80);
-			create_gost34311_ksf_command.PushBack(0x01);
-			create_gost34311_ksf_command.PushBack((byte)hashSize);
-			create_gost34311_ksf_command.PushBack(0x8B);
-			create_gost34311_ksf_command.PushBack(0x01);
-			create_gost34311_ksf_command.PushBack((byte)hashParam);
+			ByteVector set_hash_params_command = new ByteVector(11);
+			set_hash_params_command.PushBack(0x00); // cla
+			set_hash_params_command.PushBack(0x22); // ins
+			set_hash_params_command.PushBack(0x41); // p1
+			set_hash_params_command.PushBack(0xAA); // p2
+			set_hash_params_command.PushBack(0x09); // TLV-encapsulated DER of strucure. here and below are its components
+			set_hash_params_command.PushBack(0x95);
+			set_hash_params_command.PushBack(0x01);
+			set_hash_params_command.PushBack(0x40);
+			set_hash_params_command.PushBack(0x80);
+			set_hash_params_command.PushBack(0x01);
+			set_hash_params_command.PushBack((byte)hashSize);
+			set_hash_params_command.PushBack(0x8B);
+			set_hash_params_command.PushBack(0x01);
+			set_hash_params_command.PushBack((byte)hashParam);
 
-			SendCommand(create_gost34311_ksf_command);
+			SendCommand(set_hash_params_command);
 
 			int i = 0;
 			int numMessageBytes = dataToHash.Size();
@@ -779,29 +779,29 @@ namespace SolriLor
 		{
 			// Body holds hash (9A), signature (9E) and public key (9C) as one-byte-length TLVs
 			// plus option 80 01 xx, so each part and the total must stay at or under 255 bytes.
-			ByteVector create_signature_command_body = new ByteVector(2 + originalHash.Size() + 2 + signature.Size() + 2 + publicKey.Size() + 3);
-			create_signature_command_body.PushBack(0x9A);
-			create_signature_command_body.PushBack(originalHash.Size());
-			create_signature_command_body.Append(originalHash);
-			create_signature_command_body.PushBack(0x9E);
-			create_signature_command_body.PushBack(signature.Size());
-			create_signature_command_body.Append(signature);
-			create_signature_command_body.PushBack(0x9C);
-			create_signature_command_body.PushBack(publicKey.Size());
-			create_signature_command_body.Append(publicKey);
-			create_signature_command_body.PushBack(0x80);
-			create_signature_command_body.PushBack((byte)0x01);
-			create_signature_command_body.PushBack((byte)keyOption);
+			ByteVector verify_signature_command_body = new ByteVector(2 + originalHash.Size() + 2 + signature.Size() + 2 + publicKey.Size() + 3);
+			verify_signature_command_body.PushBack(0x9A);
+			verify_signature_command_body.PushBack(originalHash.Size());
+			verify_signature_command_body.Append(originalHash);
+			verify_signature_command_body.PushBack(0x9E);
+			verify_signature_command_body.PushBack(signature.Size());
+			verify_signature_command_body.Append(signature);
+			verify_signature_command_body.PushBack(0x9C);
+			verify_signature_command_body.PushBack(publicKey.Size());
+			verify_signature_command_body.Append(publicKey);
+			verify_signature_command_body.PushBack(0x80);
+			verify_signature_command_body.PushBack((byte)0x01);
+			verify_signature_command_body.PushBack((byte)keyOption);
 
-			ByteVector create_signature_command = new ByteVector(5 + create_signature_command_body.Size());
-			create_signature_command.PushBack(0x00);
-			create_signature_command.PushBack(0x2A);
-			create_signature_command.PushBack(0x00);
-			create_signature_command.PushBack(0xA8);
-			create_signature_command.PushBack(create_signature_command_body.Size());
-			create_signature_command.Append(create_signature_command_body);
+			ByteVector verify_signature_command = new ByteVector(5 + verify_signature_command_body.Size());
+			verify_signature_command.PushBack(0x00);
+			verify_signature_command.PushBack(0x2A);
+			verify_signature_command.PushBack(0x00);
+			verify_signature_command.PushBack(0xA8);
+			verify_signature_command.PushBack(verify_signature_command_body.Size());
+			verify_signature_command.Append(verify_signature_command_body);
 
-			var response = SendCommandWithoutErrorCheck(create_signature_command);
+			var response = SendCommandWithoutErrorCheck(verify_signature_command);
 
 			int sw2 = response.PopBackUnsigned();
 			int sw1 = response.PopBackUnsigned();
@@ -818,7 +818,7 @@ namespace SolriLor
 		}
 
 
-		public bool HashDataGOST34311AndVefifyGOST34310(ByteVector originalData, GOST34311Param hashParam, ByteVector publicKey, KSFOption keyOption, ByteVector signature)
+		public bool HashDataGOST34311AndVerifyGOST34310(ByteVector originalData, GOST34311Param hashParam, ByteVector publicKey, KSFOption keyOption, ByteVector signature)
 		{
 			ByteVector hash_gost34311 = HashDataGOST34311(originalData, hashParam);
 
@@ -832,23 +832,23 @@ namespace SolriLor
 			// Body is split over two chained commands: hash and signature go first with CLA 0x10,
 			// then the key and option with CLA 0x00. The first part must return 9000 before the
 			// second is sent.
-			ByteVector create_signature_command_body = new ByteVector(2 + originalHash.Size() + 2 + signature.Size());
-			create_signature_command_body.PushBack(0x9A);
-			create_signature_command_body.PushBack(originalHash.Size());
-			create_signature_command_body.Append(originalHash);
-			create_signature_command_body.PushBack(0x9E);
-			create_signature_command_body.PushBack(signature.Size());
-			create_signature_command_body.Append(signature);
+			ByteVector verify_signature_command_body = new ByteVector(2 + originalHash.Size() + 2 + signature.Size());
+			verify_signature_command_body.PushBack(0x9A);
+			verify_signature_command_body.PushBack(originalHash.Size());
+			verify_signature_command_body.Append(originalHash);
+			verify_signature_command_body.PushBack(0x9E);
+			verify_signature_command_body.PushBack(signature.Size());
+			verify_signature_command_body.Append(signature);
 
-			ByteVector create_signature_command = new ByteVector(5 + create_signature_command_body.Size());
-			create_signature_command.PushBack(0x10);
-			create_signature_command.PushBack(0x2A);
-			create_signature_command.PushBack(0x00);
-			create_signature_command.PushBack(0xA8);
-			create_signature_command.PushBack(create_signature_command_body.Size());
-			create_signature_command.Append(create_signature_command_body);
+			ByteVector verify_signature_command = new ByteVector(5 + verify_signature_command_body.Size());
+			verify_signature_command.PushBack(0x10);
+			verify_signature_command.PushBack(0x2A);
+			verify_signature_command.PushBack(0x00);
+			verify_signature_command.PushBack(0xA8);
+			verify_signature_command.PushBack(verify_signature_command_body.Size());
+			verify_signature_command.Append(verify_signature_command_body);
 
-			var response = SendCommandWithoutErrorCheck(create_signature_command);
+			var response = SendCommandWithoutErrorCheck(verify_signature_command);
 
 			int sw2 = response.PopBackUnsigned();
 			int sw1 = response.PopBackUnsigned();
@@ -856,23 +856,23 @@ namespace SolriLor
 			if (sw1 != 0x90 || sw2 != 0x00)
 				throw new EvrivexException(sw1, sw2);
 
-			create_signature_command_body = new ByteVector(2 + publicKey.Size() + 3);
-			create_signature_command_body.PushBack(0x9C);
-			create_signature_command_body.PushBack(publicKey.Size());
-			create_signature_command_body.Append(publicKey);
-			create_signature_command_body.PushBack(0x80);
-			create_signature_command_body.PushBack((byte)0x01);
-			create_signature_command_body.PushBack((byte)keyOption);
+			verify_signature_command_body = new ByteVector(2 + publicKey.Size() + 3);
+			verify_signature_command_body.PushBack(0x9C);
+			verify_signature_command_body.PushBack(publicKey.Size());
+			verify_signature_command_body.Append(publicKey);
+			verify_signature_command_body.PushBack(0x80);
+			verify_signature_command_body.PushBack((byte)0x01);
+			verify_signature_command_body.PushBack((byte)keyOption);
 
-			create_signature_command = new ByteVector(5 + create_signature_command_body.Size());
-			create_signature_command.PushBack(0x00);
-			create_signature_command.PushBack(0x2A);
-			create_signature_command.PushBack(0x00);
-			create_signature_command.PushBack(0xA8);
-			create_signature_command.PushBack(create_signature_command_body.Size());
-			create_signature_command.Append(create_signature_command_body);
+			verify_signature_command = new ByteVector(5 + verify_signature_command_body.Size());
+			verify_signature_command.PushBack(0x00);
+			verify_signature_command.PushBack(0x2A);
+			verify_signature_command.PushBack(0x00);
+			verify_signature_command.PushBack(0xA8);
+			verify_signature_command.PushBack(verify_signature_command_body.Size());
+			verify_signature_command.Append(verify_signature_command_body);
 
-			var response2 = SendCommandWithoutErrorCheck(create_signature_command);
+			var response2 = SendCommandWithoutErrorCheck(verify_signature_command);
 
 			sw2 = response2.PopBackUnsigned();
 			sw1 = response2.PopBackUnsigned();
@@ -886,7 +886,7 @@ namespace SolriLor
 			throw new EvrivexException(sw1, sw2);
 		}
 
-		public bool HashDataGOST3411y12AndVefifyGOST3410y12(ByteVector originalData, GOST3411y12Param hashParam, ByteVector publicKey, KSFOption keyOption, ByteVector signature)
+		public bool HashDataGOST3411y12AndVerifyGOST3410y12(ByteVector originalData, GOST3411y12Param hashParam, ByteVector publicKey, KSFOption keyOption, ByteVector signature)
 		{
 			// Always hashes at 512 bits, whatever size the key or the signature has.
 			ByteVector hash_gost3411y12 = HashDataGOST3411y12(originalData, GOST3411y12Size.GOST3411y12Size_512, hashParam);
@@ -950,30 +950,30 @@ namespace SolriLor
 		/// </summary>
 		protected ByteVector GetDefaultFolder(byte dirType)
 		{
-			ByteVector get_current_folder_command = new ByteVector(5);
-			get_current_folder_command.PushBack(0x00);
-			get_current_folder_command.PushBack(0xCA);
-			get_current_folder_command.PushBack(0x01);
-			get_current_folder_command.PushBack(dirType);
-			get_current_folder_command.PushBack(0x00);
+			ByteVector get_default_folder_command = new ByteVector(5);
+			get_default_folder_command.PushBack(0x00);
+			get_default_folder_command.PushBack(0xCA);
+			get_default_folder_command.PushBack(0x01);
+			get_default_folder_command.PushBack(dirType);
+			get_default_folder_command.PushBack(0x00);
 
-			return SendCommand(get_current_folder_command);
+			return SendCommand(get_default_folder_command);
 		}
 
 
 
 		protected void CreateFileSystemObject(ByteVector tlv)
 		{
-			ByteVector create_folder_command = new ByteVector(5 + tlv.Size() + 1);
-			create_folder_command.PushBack(0x00);
-			create_folder_command.PushBack(0xE0);
-			create_folder_command.PushBack(0x00);
-			create_folder_command.PushBack(0x00);
-			create_folder_command.PushBack(tlv.Size());
-			create_folder_command.Append(tlv);
-			create_folder_command.PushBack(0x00);
+			ByteVector create_fso_command = new ByteVector(5 + tlv.Size() + 1);
+			create_fso_command.PushBack(0x00);
+			create_fso_command.PushBack(0xE0);
+			create_fso_command.PushBack(0x00);
+			create_fso_command.PushBack(0x00);
+			create_fso_command.PushBack(tlv.Size());
+			create_fso_command.Append(tlv);
+			create_fso_command.PushBack(0x00);
 
-			SendCommand(create_folder_command);
+			SendCommand(create_fso_command);
 		}
 
 		protected ByteVector SelectRootFolder()
@@ -1028,8 +1028,8 @@ namespace SolriLor
 		protected void CreateGOST28147Key(byte ksfID, KSFOption option, Role owner)
 		{
 			var path = GetDefaultFolderByKSFType(KSFType.GOST28147);
-			KSF_GOST28147 aesKey_ksf = new KSF_GOST28147(ksfID, option, owner, path);
-			CreateFileSystemObject(aesKey_ksf.BuildTLV());
+			KSF_GOST28147 key_ksf = new KSF_GOST28147(ksfID, option, owner, path);
+			CreateFileSystemObject(key_ksf.BuildTLV());
 		}
 
 		protected void RemoveSelectedFileSystemObject()

@@ -68,12 +68,12 @@ namespace SolriLor
             innerTLV.PushBack(0x86);
             innerTLV.PushBack(SecurityAttributes.Size());
             innerTLV.Append(SecurityAttributes);
-            ByteVector outherTLV = new ByteVector(100);
-            outherTLV.PushBack(0x62);
-            outherTLV.PushBack(innerTLV.Size());
-            outherTLV.Append(innerTLV);
+            ByteVector outerTLV = new ByteVector(100);
+            outerTLV.PushBack(0x62);
+            outerTLV.PushBack(innerTLV.Size());
+            outerTLV.Append(innerTLV);
 
-            return outherTLV;
+            return outerTLV;
         }
 
         public ByteVector GetSize()
@@ -235,16 +235,16 @@ namespace SolriLor
             // Empty data sends no commands at all.
             for (int offset = 0; offset < sourceSize; offset += 255)
             {
-                ByteVector dataBllock = null;
+                ByteVector dataBlock = null;
                 if (sourceSize - offset <= 255)
                 {
-                    dataBllock = binaryData.SubVector(offset, binaryData.Size());
+                    dataBlock = binaryData.SubVector(offset, binaryData.Size());
                 }
                 else
                 {
-                    dataBllock = binaryData.SubVector(offset, offset + 255);
+                    dataBlock = binaryData.SubVector(offset, offset + 255);
                 }
-                WriteDataBlock((byte)(offset / 256), (byte)(offset % 256), dataBllock);
+                WriteDataBlock((byte)(offset / 256), (byte)(offset % 256), dataBlock);
             }
         }
 

@@ -343,23 +343,23 @@ namespace SolriLor
 
             // Status is checked here so that 0x6996 (wrong checksum) returns false instead of
             // throwing.
-            ByteVector errorBytes = Evrivex.SendCommandWithoutErrorCheck(command);
+            ByteVector response = Evrivex.SendCommandWithoutErrorCheck(command);
 
             // The last byte of the reply is SW2, popped first; the one before it is SW1.
-            int firstPopped = errorBytes.PopBackUnsigned();
-            int secondPopped = errorBytes.PopBackUnsigned();
+            int sw2 = response.PopBackUnsigned();
+            int sw1 = response.PopBackUnsigned();
 
-            if (secondPopped == 0x90 && firstPopped == 0x00)
+            if (sw1 == 0x90 && sw2 == 0x00)
             {
                 return true;
             }
-            else if (secondPopped == 0x69 && firstPopped == 0x96)
+            else if (sw1 == 0x69 && sw2 == 0x96)
             {
                 return false;
             }
             else
             {
-                throw new EvrivexException(secondPopped, firstPopped);
+                throw new EvrivexException(sw1, sw2);
             }
         }
     }

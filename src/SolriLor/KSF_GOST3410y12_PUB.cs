@@ -88,22 +88,22 @@ namespace SolriLor
             command.Append(verifySignatureTLV);
 
             // A mismatch (0x6996) returns false; any other non-success status throws.
-            ByteVector errorBytes = Evrivex.SendCommandWithoutErrorCheck(command);
+            ByteVector response = Evrivex.SendCommandWithoutErrorCheck(command);
 
-            int firstPopped = errorBytes.PopBackUnsigned();
-            int secondPopped = errorBytes.PopBackUnsigned();
+            int sw2 = response.PopBackUnsigned();
+            int sw1 = response.PopBackUnsigned();
 
-            if (secondPopped == 0x90 && firstPopped == 0x00)
+            if (sw1 == 0x90 && sw2 == 0x00)
             {
                 return true;
             }
-            else if (secondPopped == 0x69 && firstPopped == 0x96)
+            else if (sw1 == 0x69 && sw2 == 0x96)
             {
                 return false;
             }
             else
             {
-                throw new EvrivexException(secondPopped, firstPopped);
+                throw new EvrivexException(sw1, sw2);
             }
         }
     }
