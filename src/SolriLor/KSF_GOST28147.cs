@@ -135,7 +135,7 @@ namespace SolriLor
             }
 
             // Mode 0 is not sent, which leaves the device default in place.
-            if ((byte)mode != 0)
+            if (mode != GOST28147Mode.DEFAULT)
             {
                 setEncSettingsTLV.PushBack(0x89);
                 setEncSettingsTLV.PushBack(0x01);
