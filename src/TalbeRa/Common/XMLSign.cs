@@ -134,17 +134,17 @@ namespace TalbeRa.Common
             // SignedInfo uses inclusive C14N without comments, unlike the reference transforms.
             canonicalizationMethodObject.LoadInput(customFormattedXmlDocument);
             /* Считываем SignedInfo */
-            byte[] byteSinInfo = ((MemoryStream)canonicalizationMethodObject.GetOutput()).ToArray();
+            byte[] byteSignedInfo = ((MemoryStream)canonicalizationMethodObject.GetOutput()).ToArray();
 
             cancellationToken.ThrowIfCancellationRequested();
 
             /* Вычисляем дайджест SignedInfo */
-            byte[] digestSingInfo = await deviceInfo.DeviceContext.Value.DigestData(byteSinInfo, digestParameters, cancellationToken);
+            byte[] digestSignedInfo = await deviceInfo.DeviceContext.Value.DigestData(byteSignedInfo, digestParameters, cancellationToken);
 
             cancellationToken.ThrowIfCancellationRequested();
 
             /* Подписываем SignedInfo */
-            byte[] signature = await deviceInfo.DeviceContext.Value.SignDigest(deviceInfo.PINCode, deviceInfo.Entry, digestSingInfo, cancellationToken);
+            byte[] signature = await deviceInfo.DeviceContext.Value.SignDigest(deviceInfo.PINCode, deviceInfo.Entry, digestSignedInfo, cancellationToken);
 
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -201,17 +201,17 @@ namespace TalbeRa.Common
                 rv = xmlDoc.OuterXml;
 
                 // разбираем content, формируем проверочный регексп 
-                Regex recertreq = new Regex("\\<certrequest\\>(.*)\\<\\/certrequest\\>", RegexOptions.Singleline);
+                Regex certRequestRegex = new Regex("\\<certrequest\\>(.*)\\<\\/certrequest\\>", RegexOptions.Singleline);
                 // получаем проверочный запрос без добавления о сертификате 
-                string certree = recertreq.Match(content).Value;
+                string originalCertRequest = certRequestRegex.Match(content).Value;
                 // получаем проверочный запрос с добавлением сертификата 
-                string certreeout = recertreq.Match(rv).Value;
+                string signedCertRequest = certRequestRegex.Match(rv).Value;
 
                 // если оба не пустые 
-                if (!string.IsNullOrEmpty(certree) && !string.IsNullOrEmpty(certreeout))
+                if (!string.IsNullOrEmpty(originalCertRequest) && !string.IsNullOrEmpty(signedCertRequest))
                 {
                     // заменяем в измененном запросе закриптованную часть на первоначальную 
-                    rv = rv.Replace(certreeout, certree);
+                    rv = rv.Replace(signedCertRequest, originalCertRequest);
                 }
             }
 
@@ -235,20 +235,17 @@ namespace TalbeRa.Common
             if (contentArray == null)
                 throw new ArgumentNullException("contentArray");
 
-            using (IEnumerator<string> enumerator = contentArray.GetEnumerator())
+            foreach (string content in contentArray)
             {
-                while (enumerator.MoveNext())
-                {
-                    cancellationToken.ThrowIfCancellationRequested();
+                cancellationToken.ThrowIfCancellationRequested();
 
-                    // Each document is signed independently, with its own digest and its own token
-                    // signing call.
-                    string sequence = await Document(deviceInfo, enumerator.Current, prefix, cancellationToken);
-                    if (string.IsNullOrEmpty(sequence))
-                        throw new Exception("XMLSign.Document failed");
+                // Each document is signed independently, with its own digest and its own token
+                // signing call.
+                string signedContent = await Document(deviceInfo, content, prefix, cancellationToken);
+                if (string.IsNullOrEmpty(signedContent))
+                    throw new Exception("XMLSign.Document failed");
 
-                    rv.Add(sequence);
-                }
+                rv.Add(signedContent);
             }
 
             return rv;
@@ -290,13 +287,12 @@ namespace TalbeRa.Common
             XmlNodeList childNodes = xmlElement.ChildNodes;
             if (childNodes != null)
             {
-                foreach (object obj in childNodes)
+                foreach (XmlNode childNode in childNodes)
                 {
-                    XmlElement xmlElement1 = obj as XmlElement;
-                    if (xmlElement1 != null)
+                    if (childNode is XmlElement childElement)
                     {
-                        xmlElement1.Prefix = prefix;
-                        SetPrefixRecursively(xmlElement1, prefix);
+                        childElement.Prefix = prefix;
+                        SetPrefixRecursively(childElement, prefix);
                     }
                 }
             }
@@ -321,7 +317,7 @@ namespace TalbeRa.Common
             XmlWriterSettings settings = new XmlWriterSettings() { Indent = true, IndentChars = "" };
             using (MemoryStream memoryStream = new MemoryStream())
             {
-                using (XmlWriter writer = XmlWriter.Create((Stream)memoryStream, settings))
+                using (XmlWriter writer = XmlWriter.Create(memoryStream, settings))
                 {
                     xmlElement.WriteTo(writer);
                     writer.Close();
@@ -334,7 +330,7 @@ namespace TalbeRa.Common
                         MaxCharactersInDocument = 0L,
                         IgnoreWhitespace = false
                     };
-                    XmlReader reader = XmlReader.Create((Stream)memoryStream, xmlReaderSettings, baseUri);
+                    XmlReader reader = XmlReader.Create(memoryStream, xmlReaderSettings, baseUri);
                     xmlDocument.Load(reader);
                     // The document is returned from inside the using blocks, but it has already
                     // been fully loaded before the stream is disposed.
