@@ -47,7 +47,7 @@ namespace TalbeRa.Common
 
             // The OID is id-data; the content is embedded only when EncapsulateContent is true,
             // else the result is a detached signature.
-            var content_info = new ContentInfo(new DerObjectIdentifier("1.2.840.113549.1.7.1"), (signParameters?.EncapsulateContent ?? false) ? new DerOctetString(content) : null);
+            var content_info = new ContentInfo(CmsObjectIdentifiers.Data, (signParameters?.EncapsulateContent ?? false) ? new DerOctetString(content) : null);
             if (content_info == null)
                 throw new Exception("Failed to create ContentInfo");
             cancellationToken.ThrowIfCancellationRequested();
@@ -72,7 +72,7 @@ namespace TalbeRa.Common
             var signerInfo = await SignDigestAndCreateSignerInfo(selectedDeviceAndEntry, digest, digestParameters, signParameters, cancellationToken);
             cancellationToken.ThrowIfCancellationRequested();
 
-            var content_info = new ContentInfo(new DerObjectIdentifier("1.2.840.113549.1.7.1"), null);
+            var content_info = new ContentInfo(CmsObjectIdentifiers.Data, null);
             if (content_info == null)
                 throw new Exception("Failed to create ContentInfo");
             cancellationToken.ThrowIfCancellationRequested();
@@ -170,7 +170,7 @@ namespace TalbeRa.Common
                     if (attr == null || attr.AttrType == null || string.IsNullOrEmpty(attr.AttrType.Id))
                         throw new ArgumentException("One of authenticated attributes is invalid");
 
-                    if (attr.AttrType.Id.Equals("1.2.840.113549.1.9.4") == false)
+                    if (attr.AttrType.Id.Equals(CmsAttributes.MessageDigest.Id) == false)
                     {
                         signedAttrs.Add(attr);
                     }

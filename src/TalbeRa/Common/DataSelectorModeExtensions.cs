@@ -43,10 +43,10 @@ namespace TalbeRa.Common
                 case DataSelectorMode.DeviceAuthenticationEntryWithPin:
                     // Keys with this algorithm OID pass both filters, whatever their certificate
                     // usage.
-                    return entry => { return entry.KeyAlgorithmOID.Equals("1.2.398.3.10.1.1.2.2") || !entry.IsSignatureCertificate(); };
+                    return entry => { return entry.KeyAlgorithmOID.Equals(Constants.OidGostRK2015) || !entry.IsSignatureCertificate(); };
                 case DataSelectorMode.DeviceSignatureEntry:
                 case DataSelectorMode.DeviceSignatureEntryWithPin:
-                    return entry => { return entry.KeyAlgorithmOID.Equals("1.2.398.3.10.1.1.2.2") || entry.IsSignatureCertificate(); };
+                    return entry => { return entry.KeyAlgorithmOID.Equals(Constants.OidGostRK2015) || entry.IsSignatureCertificate(); };
                 default:
                     return null;
             }

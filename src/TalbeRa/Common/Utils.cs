@@ -69,12 +69,12 @@ namespace TalbeRa.Common
         {
             // An OID not listed here is returned unchanged, so callers receive the OID string
             // itself as the name.
-            if (oid.Equals("1.2.840.113549.1.1.1"))
-                return "RSA";
-            if (oid.Equals("1.2.398.3.10.1.1.1.1"))
-                return "ECGOST34310";
-            if (oid.Equals("1.2.398.3.10.1.1.2.2"))
-                return "ECGOST3410-2015";
+            if (oid.Equals(Constants.OidRSA))
+                return Constants.NcaAlgNameRSA;
+            if (oid.Equals(Constants.OidGostRK))
+                return Constants.NcaAlgNameGostRK;
+            if (oid.Equals(Constants.OidGostRK2015))
+                return Constants.NcaAlgNameGostRK2015;
             return oid;
         }
 
