@@ -25,7 +25,7 @@ namespace TalbeRa.ServiceCore
         /// Required.Always: a missing or null "certificates" fails deserialization.
         /// </summary>
         [JsonProperty("certificates", Required = Required.Always)]
-        public List<String> Сertificates { get; set; } = default!;
+        public List<String> Certificates { get; set; } = default!;
 
         /// <summary>
         /// Populate puts "kk" in place when "locale" is missing.

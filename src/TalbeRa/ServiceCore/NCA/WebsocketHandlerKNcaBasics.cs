@@ -96,21 +96,21 @@ namespace TalbeRa.ServiceCore.NCA
                             {
                                 // The CSR reply puts the PEM array under "pems", not under
                                 // "result" as sign and importCertificate do.
-                                JObject m_emp = new JObject {
+                                JObject csrReply = new JObject {
                                     { "status", true },
                                     { "body", new JObject {
                                         { "pems", body }
                                     } }
                                 };
-                                rv = m_emp.ToString(Formatting.None);
+                                rv = csrReply.ToString(Formatting.None);
                                 if (string.IsNullOrEmpty(rv))
                                 {
                                     throw new Exception("Failed to create JSON reply");
                                 }
                             }
-                            catch (Exception e4)
+                            catch (Exception encodeException)
                             {
-                                _logger.Error("EncodeSucceedResponse() failed: " + e4.Message + ": " + e4.StackTrace);
+                                _logger.Error("EncodeSucceedResponse() failed: " + encodeException.Message + ": " + encodeException.StackTrace);
                                 // Rethrowing sends the failure to the general catch, which reports
                                 // it as SIGNING_FAILURE.
                                 throw;
@@ -365,9 +365,9 @@ namespace TalbeRa.ServiceCore.NCA
                         pemEncodedCMSSignatures.Add(str);
                     }
                 }
-                catch (System.Exception e8)
+                catch (System.Exception pemException)
                 {
-                    throw new Exception(string.Format("Failed to encode CMS as PEM: {0}", i), e8);
+                    throw new Exception(string.Format("Failed to encode CMS as PEM: {0}", i), pemException);
                 }
             }
             if (pemEncodedCMSSignatures.Count == 0)
@@ -405,20 +405,20 @@ namespace TalbeRa.ServiceCore.NCA
                 {
                     return false;
                 }
-                if (item.KeyAlgorithmOID.Equals("1.2.398.3.10.1.1.2.2"))
+                if (item.KeyAlgorithmOID.Equals(Common.Constants.OidGostRK2015))
                 {
-                    IEnumerable<string> map2 = from r in checkedOIDs
+                    IEnumerable<string> kazakhOids = from r in checkedOIDs
                                                where r.StartsWith("1.2.398.")
                                                select r;
 
-                    if ((map2 == null) || (map2.ToList().Count == 0))
+                    if ((kazakhOids == null) || (kazakhOids.ToList().Count == 0))
                     {
                         return true;
                     }
                     // Only OIDs under 1.2.398. are checked for this key algorithm, and each of
                     // them must appear among the entry's extended key usages. If none of the
                     // requested OIDs fall under that arc, the entry is accepted without any check.
-                    return !map2.Except(item.ExtendedKeyUsages.Select(x => x.Id).ToList()).Any();
+                    return !kazakhOids.Except(item.ExtendedKeyUsages.Select(x => x.Id).ToList()).Any();
                 }
                 // For all other keys, every requested OID must appear among the entry's extended
                 // key usages. Extra usages on the entry do not matter.
@@ -628,7 +628,7 @@ namespace TalbeRa.ServiceCore.NCA
             {
                 throw new ArgumentException("Failed to decode import certificate config (args) object", e);
             }
-            if ((importCertificateConfig.Сertificates == null) || (importCertificateConfig.Сertificates.Count == 0))
+            if ((importCertificateConfig.Certificates == null) || (importCertificateConfig.Certificates.Count == 0))
             {
                 throw new ArgumentException("No certificates provided");
             }
@@ -656,12 +656,12 @@ namespace TalbeRa.ServiceCore.NCA
                 {
                     throw new Exception("Device not found");
                 }
-                foreach (string item1 in importCertificateConfig.Сertificates)
+                foreach (string certificatePem in importCertificateConfig.Certificates)
                 {
                     byte[] certBytes = null;
                     try
                     {
-                        using (TextReader textReader = new StringReader(item1))
+                        using (TextReader textReader = new StringReader(certificatePem))
                         {
                             PemObject pemObj = new PemReader(textReader).ReadPemObject();
                             // Only the first PEM block of each string is read. Any other block type is
