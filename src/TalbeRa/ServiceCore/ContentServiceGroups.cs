@@ -47,10 +47,10 @@ namespace TalbeRa.ServiceCore
 
         public override void WriteJson(JsonWriter writer, object? value, JsonSerializer serializer)
         {
-            ContentServiceGroups x;
+            ContentServiceGroups groups;
             if (value is ContentServiceGroups)
             {
-                x = (ContentServiceGroups)value;
+                groups = (ContentServiceGroups)value;
             }
             else
             {
@@ -62,7 +62,7 @@ namespace TalbeRa.ServiceCore
             {
                 // HasFlag(Empty) is always true, so "Empty": true is always written. Reading it
                 // back adds nothing.
-                mapping[flag.ToString()] = x.HasFlag(flag);
+                mapping[flag.ToString()] = groups.HasFlag(flag);
             }
 
             mapping.WriteTo(writer, serializer.Converters.ToArray());

@@ -176,17 +176,17 @@ namespace TalbeRa.ServiceCore
                                     nextKsfId,
                                     KSFFlag.ASYM_SIGN, KSFOption.GOST34310_A,
                                     Role.User);
-                                var gostPublicKey2 = new KSF_GOST3410y12_PUB(
+                                var gost2012PublicKey = new KSF_GOST3410y12_PUB(
                                         _evrivex.SelectKSF(KSFType.GOST3410y12_PUB, nextKsfId),
                                         _evrivex).ReadKSFData();
                                 // The same rule applies to this variant: 129 bytes are cut to 128
                                 // by removing the first byte.
-                                if (gostPublicKey2.Size() == 129)
+                                if (gost2012PublicKey.Size() == 129)
                                 {
-                                    gostPublicKey2.CutVectorHead();
+                                    gost2012PublicKey.CutVectorHead();
                                 }
-                                var derOctetStringGost2 = new DerOctetString(gostPublicKey2.ToByteArray());
-                                publicKeyRepresentation = derOctetStringGost2.GetDerEncoded();
+                                var derOctetStringGost2012 = new DerOctetString(gost2012PublicKey.ToByteArray());
+                                publicKeyRepresentation = derOctetStringGost2012.GetDerEncoded();
                                 break;
                             case "1.2.840.113549.1.1.11":
                                 _evrivex.GenerateRSAKeyPair(
@@ -307,15 +307,15 @@ namespace TalbeRa.ServiceCore
                                         publicKey = derOctetStringGost.GetDerEncoded();
                                         break;
                                     case "1.2.398.3.10.1.1.2.3.2":
-                                        var gostPublicKey2 = new KSF_GOST3410y12_PUB(
+                                        var gost2012PublicKey = new KSF_GOST3410y12_PUB(
                                             _evrivex.SelectKSF(KSFType.GOST3410y12_PUB, ksfId),
                                             _evrivex).ReadKSFData();
-                                        if (gostPublicKey2.Size() == 129)
+                                        if (gost2012PublicKey.Size() == 129)
                                         {
-                                            gostPublicKey2.CutVectorHead();
+                                            gost2012PublicKey.CutVectorHead();
                                         }
-                                        var derOctetStringGost2 = new DerOctetString(gostPublicKey2.ToByteArray());
-                                        publicKey = derOctetStringGost2.GetDerEncoded();
+                                        var derOctetStringGost2012 = new DerOctetString(gost2012PublicKey.ToByteArray());
+                                        publicKey = derOctetStringGost2012.GetDerEncoded();
                                         break;
                                     case "1.2.840.113549.1.1.11":
                                         var rsaPublicKey = new KSF_RSA_PUB(

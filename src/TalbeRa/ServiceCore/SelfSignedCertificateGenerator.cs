@@ -130,7 +130,7 @@ namespace TalbeRa.ServiceCore
         {
             X509V3CertificateGenerator cerGen = new X509V3CertificateGenerator();
 
-            cerGen.AddExtension(X509Extensions.KeyUsage, true, new KeyUsage(134));
+            cerGen.AddExtension(X509Extensions.KeyUsage, true, new KeyUsage(KeyUsage.DigitalSignature | KeyUsage.KeyCertSign | KeyUsage.CrlSign));
             cerGen.AddExtension(X509Extensions.BasicConstraints, true, new BasicConstraints(true)); // is CRITICAL 'Basic Constraints cA: TRUE' ???
 
             // A random serial from 1 to Int64.MaxValue, so it is always positive and fits in 64
@@ -234,13 +234,13 @@ namespace TalbeRa.ServiceCore
 
             // NOTE: не DER формат
             servicePkcs12Store = new Pkcs12StoreBuilder().Build();
-            X509CertificateEntry serverCeretificate = new X509CertificateEntry(legacyTlsCertificate);
+            X509CertificateEntry serverCertificate = new X509CertificateEntry(legacyTlsCertificate);
             // The certificate and the key share one alias, the subject DN text. The key's chain
             // holds only the server certificate, without the CA.
-            servicePkcs12Store.SetCertificateEntry(SERVER_CERT_SUBJECT_DN, serverCeretificate);
+            servicePkcs12Store.SetCertificateEntry(SERVER_CERT_SUBJECT_DN, serverCertificate);
             servicePkcs12Store.SetKeyEntry(SERVER_CERT_SUBJECT_DN, new AsymmetricKeyEntry(ecKeyPair.Private), new X509CertificateEntry[] 
                 { 
-                    serverCeretificate
+                    serverCertificate
                 });
         }
     };

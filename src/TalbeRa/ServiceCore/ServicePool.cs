@@ -203,12 +203,12 @@ namespace TalbeRa.ServiceCore
                         // kept.
                         foreach (var e in ae.Flatten().InnerExceptions)
                         {
-                            var e1 = e;
-                            while (e1 != null)
+                            var inner = e;
+                            while (inner != null)
                             {
-                                if (!string.IsNullOrEmpty(e1.Message))
-                                    s += "\t" + e1.Message + ":" + e1.StackTrace + Environment.NewLine;
-                                e1 = e1?.InnerException;
+                                if (!string.IsNullOrEmpty(inner.Message))
+                                    s += "\t" + inner.Message + ":" + inner.StackTrace + Environment.NewLine;
+                                inner = inner?.InnerException;
                             }
                         }
                         _logger.Error(s);

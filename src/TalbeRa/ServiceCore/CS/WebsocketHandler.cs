@@ -298,8 +298,8 @@ namespace TalbeRa.ServiceCore.CS
                 {
                     if (request.Param?.Value != null)
                     {
-                        RequestParam temp1 = JsonConvert.DeserializeObject<RequestParam>(request.Param.Value.ToString());
-                        id = temp1?.id;
+                        RequestParam requestParam = JsonConvert.DeserializeObject<RequestParam>(request.Param.Value.ToString());
+                        id = requestParam?.id;
                     }
                 }
             }
@@ -426,9 +426,9 @@ namespace TalbeRa.ServiceCore.CS
                 [@"algID"] = @"10810"
             };
 
-            Tuple<string, string> usegeTemp = GetCertificateKeyUsageInfo(entry);
-            rv[@"usage"] = usegeTemp.Item1;
-            rv[@"usageStr"] = usegeTemp.Item2;
+            Tuple<string, string> keyUsageInfo = GetCertificateKeyUsageInfo(entry);
+            rv[@"usage"] = keyUsageInfo.Item1;
+            rv[@"usageStr"] = keyUsageInfo.Item2;
 
             // Extended key usage OIDs are joined with ';'. Certificates without the extension
             // produce an empty string.
@@ -491,7 +491,7 @@ namespace TalbeRa.ServiceCore.CS
                 int intKeyUsage = DerBitString.GetInstance(X509ExtensionUtilities.FromExtensionValue(ext)).IntValue;
                 usage = intKeyUsage.ToString();
 
-                if ((intKeyUsage & (int)KeyUsage.DigitalSignature) != 0)
+                if ((intKeyUsage & KeyUsage.DigitalSignature) != 0)
                 {
                     if (!string.IsNullOrEmpty(usageStr))
                     {
@@ -501,7 +501,7 @@ namespace TalbeRa.ServiceCore.CS
                     usageStr += @"Digital signature";
                 }
 
-                if ((intKeyUsage & (int)KeyUsage.NonRepudiation) != 0)
+                if ((intKeyUsage & KeyUsage.NonRepudiation) != 0)
                 {
                     if (!string.IsNullOrEmpty(usageStr))
                     {
@@ -511,7 +511,7 @@ namespace TalbeRa.ServiceCore.CS
                     usageStr += @"Non-repudiation";
                 }
 
-                if ((intKeyUsage & (int)KeyUsage.KeyEncipherment) != 0)
+                if ((intKeyUsage & KeyUsage.KeyEncipherment) != 0)
                 {
                     if (!string.IsNullOrEmpty(usageStr))
                     {
@@ -521,7 +521,7 @@ namespace TalbeRa.ServiceCore.CS
                     usageStr += @"Key encipherment";
                 }
 
-                if ((intKeyUsage & (int)KeyUsage.DataEncipherment) != 0)
+                if ((intKeyUsage & KeyUsage.DataEncipherment) != 0)
                 {
                     if (!string.IsNullOrEmpty(usageStr))
                     {
@@ -531,7 +531,7 @@ namespace TalbeRa.ServiceCore.CS
                     usageStr += @"Data encipherment";
                 }
 
-                if ((intKeyUsage & (int)KeyUsage.KeyAgreement) != 0)
+                if ((intKeyUsage & KeyUsage.KeyAgreement) != 0)
                 {
                     if (!string.IsNullOrEmpty(usageStr))
                     {
@@ -542,7 +542,7 @@ namespace TalbeRa.ServiceCore.CS
                 }
 
 
-                if ((intKeyUsage & (int)KeyUsage.KeyCertSign) != 0)
+                if ((intKeyUsage & KeyUsage.KeyCertSign) != 0)
                 {
                     if (!string.IsNullOrEmpty(usageStr))
                     {
@@ -553,7 +553,7 @@ namespace TalbeRa.ServiceCore.CS
                 }
 
 
-                if ((intKeyUsage & (int)KeyUsage.CrlSign) != 0)
+                if ((intKeyUsage & KeyUsage.CrlSign) != 0)
                 {
                     if (!string.IsNullOrEmpty(usageStr))
                     {
@@ -564,7 +564,7 @@ namespace TalbeRa.ServiceCore.CS
                 }
 
 
-                if ((intKeyUsage & (int)KeyUsage.EncipherOnly) != 0)
+                if ((intKeyUsage & KeyUsage.EncipherOnly) != 0)
                 {
                     if (!string.IsNullOrEmpty(usageStr))
                     {
@@ -574,7 +574,7 @@ namespace TalbeRa.ServiceCore.CS
                     usageStr += @"Encipher only";
                 }
 
-                if ((intKeyUsage & (int)KeyUsage.DecipherOnly) != 0)
+                if ((intKeyUsage & KeyUsage.DecipherOnly) != 0)
                 {
                     if (!string.IsNullOrEmpty(usageStr))
                     {
@@ -1037,7 +1037,7 @@ namespace TalbeRa.ServiceCore.CS
         private static byte[] DigestContentIfNeeded(byte[] decodedContent, int _0, string hash, 
             DataSelectResult _1, CancellationToken cancellationToken)
         {
-            byte[] temp;
+            byte[] digestValue;
             if (decodedContent != null)
             {
                 // This uses the same S-box name as the SignerInfo digest in Sign, so NativeSign
@@ -1048,19 +1048,19 @@ namespace TalbeRa.ServiceCore.CS
                     throw new Exception(@"Failed to create Gost3411Digest object");
                 }
 
-                temp = new byte[digest.GetDigestSize()];
+                digestValue = new byte[digest.GetDigestSize()];
                 digest.BlockUpdate(decodedContent, 0, decodedContent.Length);
                 cancellationToken.ThrowIfCancellationRequested();
 
-                digest.DoFinal(temp, 0);
+                digest.DoFinal(digestValue, 0);
                 cancellationToken.ThrowIfCancellationRequested();
             }
             else
             {
-                temp = Convert.FromBase64String(hash);
+                digestValue = Convert.FromBase64String(hash);
             }
 
-            return temp;
+            return digestValue;
         }
 
         private static List<Attribute> SignBuildAuthenticatedAttributes(byte[] decodedContent, 
@@ -1126,11 +1126,11 @@ namespace TalbeRa.ServiceCore.CS
             {
                 // 16 random bytes become a 32-character hex string when no transID is given. The
                 // same attribute OID is rejected in signattr, so exactly one value is present.
-                byte[] tempBytes = new byte[16];
-                _randomGenerator.NextBytes(tempBytes);
+                byte[] randomBytes = new byte[16];
+                _randomGenerator.NextBytes(randomBytes);
 
                 rv.Add(new Attribute(new DerObjectIdentifier(@"2.16.840.1.113733.1.9.7"), 
-                    new DerSet(new DerPrintableString(Utils.BufferToHexString(tempBytes)))));
+                    new DerSet(new DerPrintableString(Utils.BufferToHexString(randomBytes)))));
             }
             else
             {
@@ -1159,8 +1159,8 @@ namespace TalbeRa.ServiceCore.CS
                     // The tsp field must be a base64 DER TimeStampResp. A parse failure throws and
                     // aborts the whole signing request.
                     Asn1InputStream asn1Input = new Asn1InputStream(Convert.FromBase64String(options.tsp));
-                    TimeStampResp tempResp = TimeStampResp.GetInstance(asn1Input.ReadObject());
-                    rv.Add(new Attribute(new DerObjectIdentifier(@"1.2.840.113549.1.9.16.2.14"), new DerSet(tempResp)));
+                    TimeStampResp timeStampResp = TimeStampResp.GetInstance(asn1Input.ReadObject());
+                    rv.Add(new Attribute(new DerObjectIdentifier(@"1.2.840.113549.1.9.16.2.14"), new DerSet(timeStampResp)));
                 }
             }
             cancellationToken.ThrowIfCancellationRequested();
@@ -1423,10 +1423,10 @@ namespace TalbeRa.ServiceCore.CS
                 [@"algID"] = algID
             };
 
-            Tuple<string, string> usegeTemp = GetCertificateKeyUsageInfo(entry);
+            Tuple<string, string> keyUsageInfo = GetCertificateKeyUsageInfo(entry);
 
-            certInfo[@"usage"] = usegeTemp.Item1;
-            certInfo[@"usageStr"] = usegeTemp.Item2;
+            certInfo[@"usage"] = keyUsageInfo.Item1;
+            certInfo[@"usageStr"] = keyUsageInfo.Item2;
 
             string keyEx = string.Empty;
             var extendedKeyUsage = entry.Certificate.GetExtendedKeyUsage();
@@ -1761,19 +1761,19 @@ namespace TalbeRa.ServiceCore.CS
                     root[@"Function"] = request.Function;
                     root[@"result"] = @"true";
 
-                    JArray reponse = new JArray();
+                    JArray response = new JArray();
 
                     // A single default profile is reported whenever at least one device exists,
                     // whatever the number of devices.
                     if (devices.Count > 0)
                     {
-                        reponse.Add(new JObject
+                        response.Add(new JObject
                         {
                             [@"profile"] = PROFILE_DEFAULT,
                             [@"reader"] = @"ElbeVik LLP. EVRIVEX 0"
                         });
                     }
-                    root[@"response"] = reponse;
+                    root[@"response"] = response;
 
                     return root.ToString(Formatting.None);
                 }

@@ -241,7 +241,7 @@ namespace TalbeRa.ServiceCore.NCA
                 {
                     // Entries with this key algorithm OID skip the key-type filter. They still
                     // have to pass the extended key usage check below.
-                    if (!item.KeyAlgorithmOID.Equals("1.2.398.3.10.1.1.2.2"))
+                    if (!item.KeyAlgorithmOID.Equals(Common.Constants.OidGostRK2015))
                     {
                         var f = selectorMode.GetDeviceEntryFilter();
                         if (f != null && !f(item))
