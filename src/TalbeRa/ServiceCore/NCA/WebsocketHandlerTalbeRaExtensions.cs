@@ -243,8 +243,8 @@ namespace TalbeRa.ServiceCore.NCA
                     // have to pass the extended key usage check below.
                     if (!item.KeyAlgorithmOID.Equals(Common.Constants.OidGostRK2015))
                     {
-                        var f = selectorMode.GetDeviceEntryFilter();
-                        if (f != null && !f(item))
+                        var filter = selectorMode.GetDeviceEntryFilter();
+                        if (filter != null && !filter(item))
                             return false;
                     }
 
@@ -269,13 +269,13 @@ namespace TalbeRa.ServiceCore.NCA
                     throw new Exception("EMPTY_KEY_LIST");
                 foreach (DeviceEntry item in deviceEntries)
                 {
-                    JArray l = new JArray();
+                    JArray extKeyUsageOids = new JArray();
                     IList<Org.BouncyCastle.Asn1.DerObjectIdentifier> eku = null;
                     if (item?.Certificate != null)
                     {
                         eku = item.ExtendedKeyUsages;
                         if (eku != null && eku.Count > 0)
-                            l.Add(eku.Select(x => x.Id).ToArray());
+                            extKeyUsageOids.Add(eku.Select(x => x.Id).ToArray());
                     }
 
                     rv.Add(new JObject()
@@ -295,7 +295,7 @@ namespace TalbeRa.ServiceCore.NCA
                         ["subjectCn"] = item.SubjectCn,
                         ["algorithm"] = item.Algorithm,
                         ["subjectDn"] = item.SubjectDn,
-                        ["extKeyUsageOids"] = l
+                        ["extKeyUsageOids"] = extKeyUsageOids
                     });
                 }
             }
