@@ -98,28 +98,28 @@ namespace GaltaVo
             string subject = string.Empty;
             if (cert is not null)
             {
-                IList<string> stitle = cert.SubjectDN.GetValueList(X509Name.CN);
-                if (stitle is not null && stitle.Count > 0)
+                IList<string> subjectValues = cert.SubjectDN.GetValueList(X509Name.CN);
+                if (subjectValues is not null && subjectValues.Count > 0)
                 {
-                    subject = stitle[0].ToString();
+                    subject = subjectValues[0].ToString();
                 }
-                stitle = cert.SubjectDN.GetValueList(X509Name.GivenName);
-                if (stitle is not null && stitle.Count > 0)
+                subjectValues = cert.SubjectDN.GetValueList(X509Name.GivenName);
+                if (subjectValues is not null && subjectValues.Count > 0)
                 {
-                    subject += " " + stitle[0];
+                    subject += " " + subjectValues[0];
                 }
                 // The parentheses are always appended, so the result is never empty here and the
                 // SubjectDN fallback below is never reached.
                 subject += " (";
-                stitle = cert.SubjectDN.GetValueList(X509Name.SerialNumber);
-                if (stitle is not null && stitle.Count > 0)
+                subjectValues = cert.SubjectDN.GetValueList(X509Name.SerialNumber);
+                if (subjectValues is not null && subjectValues.Count > 0)
                 {
-                    subject += stitle[0];
+                    subject += subjectValues[0];
                 }
-                stitle = cert.SubjectDN.GetValueList(X509Name.EmailAddress);
-                if (stitle is not null && stitle.Count > 0)
+                subjectValues = cert.SubjectDN.GetValueList(X509Name.EmailAddress);
+                if (subjectValues is not null && subjectValues.Count > 0)
                 {
-                    subject += "," + stitle[0];
+                    subject += "," + subjectValues[0];
                 }
                 subject += ")";
 
@@ -144,15 +144,15 @@ namespace GaltaVo
             string value = string.Empty;
             if (cert is not null)
             {
-                IList<string> temp = cert.SubjectDN.GetValueList(X509Name.O);
-                if (temp is not null && temp.Count > 0)
+                IList<string> organizationValues = cert.SubjectDN.GetValueList(X509Name.O);
+                if (organizationValues is not null && organizationValues.Count > 0)
                 {
-                    value = temp[0] ?? "";
+                    value = organizationValues[0] ?? "";
                 }
-                temp = cert.SubjectDN.GetValueList(X509Name.OU);
-                if (temp is not null && temp.Count > 0)
+                organizationValues = cert.SubjectDN.GetValueList(X509Name.OU);
+                if (organizationValues is not null && organizationValues.Count > 0)
                 {
-                    value += " (" + temp[0] + ")";
+                    value += " (" + organizationValues[0] + ")";
                 }
             }
             return value;
@@ -197,13 +197,13 @@ namespace GaltaVo
                 {
                     switch (cert?.CertificateStructure?.SubjectPublicKeyInfo?.AlgorithmID?.Algorithm.ToString())
                     {
-                        case "1.2.840.113549.1.1.1":
+                        case Constants.OidRSA:
                             value = Languages.Translated("rkRSAshort");
                             break;
-                        case "1.2.398.3.10.1.1.1.1":
+                        case Constants.OidGostRK:
                             value = Languages.Translated("rkGOSTshort");
                             break;
-                        case "1.2.398.3.10.1.1.2.2":
+                        case Constants.OidGostRK2015:
                             value = Languages.Translated("rkGOST2015short");
                             break;
                     }
@@ -251,46 +251,46 @@ namespace GaltaVo
             {
                 // A null list means the certificate has no extended key usage extension; it then
                 // shows the "not set" text.
-                IList<DerObjectIdentifier>? temp_list = cert.GetExtendedKeyUsage();
-                if (temp_list is not null)
+                IList<DerObjectIdentifier>? extendedKeyUsages = cert.GetExtendedKeyUsage();
+                if (extendedKeyUsages is not null)
                 {
                     var notTranslatedOidList = new List<string>();
-                    foreach (var temp_key in temp_list)
+                    foreach (var extendedKeyUsage in extendedKeyUsages)
                     {
-                        string temp_str = string.Empty;
+                        string translated = string.Empty;
                         try
                         {
                             // The OID text itself is the resource key; a missing key throws, and
                             // that usage is then listed as a raw OID.
-                            temp_str = Languages.Translated(temp_key.Id);
+                            translated = Languages.Translated(extendedKeyUsage.Id);
                         }
                         catch (ResourceReferenceKeyNotFoundException) { };
-                        if (!string.IsNullOrEmpty(temp_str))
+                        if (!string.IsNullOrEmpty(translated))
                         {
                             if (!string.IsNullOrEmpty(value))
                             {
-                                value = value + "," + temp_str;
+                                value = value + "," + translated;
                             }
                             else
                             {
-                                value = temp_str;
+                                value = translated;
                             }
                         }
                         else
                         {
-                            notTranslatedOidList.Add(temp_key.Id);
+                            notTranslatedOidList.Add(extendedKeyUsage.Id);
                         }
                     }
                     if (notTranslatedOidList.Count > 0)
                     {
-                        string temp_oids = string.Join(",", notTranslatedOidList);
+                        string notTranslatedOids = string.Join(",", notTranslatedOidList);
                         if (!string.IsNullOrEmpty(value))
                         {
-                            value = value + "," + temp_oids;
+                            value = value + "," + notTranslatedOids;
                         }
                         else
                         {
-                            value = temp_oids;
+                            value = notTranslatedOids;
                         }
                     }
                 }

@@ -108,7 +108,7 @@ namespace GaltaVo
                         if (item is null)
                             continue;
                         if (item.ModelType != DeviceEntryViewModel.Types.Core
-                            || ((item.Model is not null) && (item.Model.KeyAlgorithmOID.Equals("1.2.398.3.10.1.1.2.2") || !item.Model.IsSignatureCertificate())))
+                            || ((item.Model is not null) && (item.Model.KeyAlgorithmOID.Equals(Constants.OidGostRK2015) || !item.Model.IsSignatureCertificate())))
                         {
                             _authEntries.Add(item);
                         }
@@ -148,7 +148,7 @@ namespace GaltaVo
                         if (item is null)
                             continue;
                         if (item.ModelType != DeviceEntryViewModel.Types.Core
-                            || ((item.Model is not null) && (item.Model.KeyAlgorithmOID.Equals("1.2.398.3.10.1.1.2.2") || item.Model.IsSignatureCertificate())))
+                            || ((item.Model is not null) && (item.Model.KeyAlgorithmOID.Equals(Constants.OidGostRK2015) || item.Model.IsSignatureCertificate())))
                         {
                             _signEntries.Add(item);
                         }

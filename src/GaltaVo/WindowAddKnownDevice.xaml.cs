@@ -81,10 +81,10 @@ namespace GaltaVo
 					SignEntrySelectionIsEnabled = false;
 					if (_selectedDevice != null)
 					{
-						var cnt = _selectedDevice?.Entries?.Count ?? 0;
-						if (cnt > 0)
+						var entryCount = _selectedDevice?.Entries?.Count ?? 0;
+						if (entryCount > 0)
 						{
-							var kd = App.Configuration.KnownDevices.GetDeviceByID(_selectedDevice.Id);
+							var knownDevice = App.Configuration.KnownDevices.GetDeviceByID(_selectedDevice.Id);
 
 							// Auth certificate choice
 							if (_selectedDevice?.AuthEntries != null && (_selectedDevice?.AuthEntries.Count ?? 0) > 0)
@@ -96,9 +96,9 @@ namespace GaltaVo
 								// The stored choice of a known device is looked up only when there
 								// is more than one entry to choose from. A single entry is taken
 								// as is.
-								if (AuthEntrySelectionIsEnabled && !string.IsNullOrEmpty(kd?.AuthEntry?.Id))
+								if (AuthEntrySelectionIsEnabled && !string.IsNullOrEmpty(knownDevice?.AuthEntry?.Id))
 								{
-									idx = _selectedDevice.AuthEntries.FindIndex(item => item.ModelType == DeviceEntryViewModel.Types.Core && item.Model != null && string.Equals(item.Model.Id, kd.AuthEntry.Id, StringComparison.OrdinalIgnoreCase));
+									idx = _selectedDevice.AuthEntries.FindIndex(item => item.ModelType == DeviceEntryViewModel.Types.Core && item.Model != null && string.Equals(item.Model.Id, knownDevice.AuthEntry.Id, StringComparison.OrdinalIgnoreCase));
 								}
 								if (idx < 0 || idx >= (_selectedDevice?.AuthEntries.Count ?? 0))
 								{
@@ -112,9 +112,9 @@ namespace GaltaVo
 							{
 								var idx = 0;
 								SignEntrySelectionIsEnabled = (_selectedDevice?.SignEntries.Count ?? 0) > 1;
-								if (SignEntrySelectionIsEnabled && !string.IsNullOrEmpty(kd?.SignEntry?.Id))
+								if (SignEntrySelectionIsEnabled && !string.IsNullOrEmpty(knownDevice?.SignEntry?.Id))
 								{
-									idx = _selectedDevice.SignEntries.FindIndex(item => item.ModelType == DeviceEntryViewModel.Types.Core && item.Model != null && string.Equals(item.Model.Id, kd.SignEntry.Id, StringComparison.OrdinalIgnoreCase));
+									idx = _selectedDevice.SignEntries.FindIndex(item => item.ModelType == DeviceEntryViewModel.Types.Core && item.Model != null && string.Equals(item.Model.Id, knownDevice.SignEntry.Id, StringComparison.OrdinalIgnoreCase));
 								}
 								if (idx < 0 || idx >= (_selectedDevice?.SignEntries.Count ?? 0))
 								{
@@ -125,8 +125,8 @@ namespace GaltaVo
 
 							// The PIN needs at least two entries. The searching placeholder
 							// carries exactly one, so it never enables the PIN box.
-							PincodeIsEnabled = cnt > 1;
-							PincodeWatermarkResourceKey = PincodeIsEnabled ? (kd != null ? "rkPincodeEnterKnownDevice" : "rkPincodeEnter") : (_selectedDevice.ModelType == DeviceViewModel.Types.Core && cnt < 2 ? "rkErrorCertsNotFound" : "rkErrorDeviceRequired");
+							PincodeIsEnabled = entryCount > 1;
+							PincodeWatermarkResourceKey = PincodeIsEnabled ? (knownDevice != null ? "rkPincodeEnterKnownDevice" : "rkPincodeEnter") : (_selectedDevice.ModelType == DeviceViewModel.Types.Core && entryCount < 2 ? "rkErrorCertsNotFound" : "rkErrorDeviceRequired");
 						}
 					}
 					NotifyPropertyChanged();
@@ -169,7 +169,7 @@ namespace GaltaVo
 					var idx = -1;
 					if (SignEntrySelectionIsEnabled)
 					{
-						if (value != null && value.IsValid && value.Model.KeyAlgorithmOID.Equals("1.2.398.3.10.1.1.2.2"))
+						if (value != null && value.IsValid && value.Model.KeyAlgorithmOID.Equals(Constants.OidGostRK2015))
 						{
 							idx = _selectedDevice.SignEntries.FindIndex(item => value == item);
 							if (idx < 0)
@@ -183,7 +183,7 @@ namespace GaltaVo
 							// stored only afterwards. Moving the assignment above this read would
 							// break the reset case.
 							var selected = _selectedDevice.SelectedAuthEntry;
-							if (selected != null && selected.IsValid && selected.Model.KeyAlgorithmOID.Equals("1.2.398.3.10.1.1.2.2"))
+							if (selected != null && selected.IsValid && selected.Model.KeyAlgorithmOID.Equals(Constants.OidGostRK2015))
 							{
 								idx = 0;
 							}
@@ -231,7 +231,7 @@ namespace GaltaVo
 					var idx = -1;
 					if (AuthEntrySelectionIsEnabled)
 					{
-						if (value != null && value.IsValid && value.Model.KeyAlgorithmOID.Equals("1.2.398.3.10.1.1.2.2"))
+						if (value != null && value.IsValid && value.Model.KeyAlgorithmOID.Equals(Constants.OidGostRK2015))
 						{
 							idx = _selectedDevice.AuthEntries.FindIndex(item => value == item);
 							if (idx < 0)
@@ -242,7 +242,7 @@ namespace GaltaVo
 						if (idx < 0)
 						{
 							var selected = _selectedDevice.SelectedSignEntry;
-							if (selected != null && selected.IsValid && selected.Model.KeyAlgorithmOID.Equals("1.2.398.3.10.1.1.2.2"))
+							if (selected != null && selected.IsValid && selected.Model.KeyAlgorithmOID.Equals(Constants.OidGostRK2015))
 							{
 								idx = 0;
 							}
