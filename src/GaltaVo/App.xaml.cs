@@ -48,7 +48,7 @@ namespace GaltaVo
             return new DataSelectResultFactory(() =>
             {
                 DataSelectResult dataSelectResult = new DataSelectResult();
-                dataSelectResult.Handled += new EventHandler<DataSelectResultHandledEventArgs>((sender, args) =>
+                dataSelectResult.Handled += (sender, args) =>
                 {
                     if (args?.Error is not null)
                     {
@@ -56,7 +56,7 @@ namespace GaltaVo
                         return;
                     }
                     _logger.Debug($"Data selected: {selectHandlerId}: {(sender as DataSelectResult)}");
-                });
+                };
                 return dataSelectResult;
             });
         }
@@ -428,9 +428,9 @@ namespace GaltaVo
                 _notifyIcon.Text = Languages.Translated("rkAppTitle");
                 _notifyIcon.MouseClick += new MouseEventHandler(OnNotifyIconMouseClick);
                 _notifyIcon.ContextMenuStrip = new ContextMenuStrip();
-                _notifyIconMenuExit = _notifyIcon.ContextMenuStrip.Items.Add(Languages.Translated("rkActionExit"), null, new EventHandler(OnNotifyIconMenuExitClick));
+                _notifyIconMenuExit = _notifyIcon.ContextMenuStrip.Items.Add(Languages.Translated("rkActionExit"), null, OnNotifyIconMenuExitClick);
                 _notifyIcon.Visible = true;
-                Languages.LanguageChanged += new EventHandler<LanguageChangedEventArgs>(Application_OnLanguageChanged);
+                Languages.LanguageChanged += Application_OnLanguageChanged;
 
                 _mainWindow = WindowMain.CreateDialog(e.Args.Contains("/autostart"));
                 _mainWindow.Show();
@@ -506,7 +506,7 @@ namespace GaltaVo
                 // Removing a new delegate instance works because delegates compare equal by target
                 // and method.
                 ComponentDispatcher.ThreadFilterMessage -= new ThreadMessageEventHandler(Application_OnThreadFilterMessage);
-                Languages.LanguageChanged -= new EventHandler<LanguageChangedEventArgs>(Application_OnLanguageChanged);
+                Languages.LanguageChanged -= Application_OnLanguageChanged;
 
                 _notifyIcon?.Dispose();
                 _mainWindow = null;

@@ -115,10 +115,10 @@ namespace GaltaVo {
                         } else {
                             _logger.Debug("Windows settings file not found: " + WindowsSettingsFileName);
                         }
-                    } catch (Exception xcp) {
+                    } catch (Exception ex) {
                         _logger.Warn("Failed to read windows settings from file: " + WindowsSettingsFileName +
                                      Environment.NewLine +
-                                     xcp.Message + ":" + xcp.StackTrace);
+                                     ex.Message + ":" + ex.StackTrace);
                     }
                 }
 
@@ -195,10 +195,10 @@ namespace GaltaVo {
                         var jsonSerializer = new JsonSerializer { Formatting = Formatting.Indented };
                         jsonSerializer.Serialize(jsonTextWriter, SerializedWindowsSettings);
                     }
-                } catch (Exception xcp) {
+                } catch (Exception ex) {
                     _logger.Warn("Failed to save windows settings to file: " + WindowsSettingsFileName +
                                  Environment.NewLine +
-                                 xcp.Message + ":" + xcp.StackTrace);
+                                 ex.Message + ":" + ex.StackTrace);
                 }
             }
         }
@@ -535,15 +535,15 @@ namespace GaltaVo {
         /// <summary>
         /// These services are enabled by default when the file has no "api" entry.
         /// </summary>
-        internal const ContentServiceGroups DefaultApiS = ContentServiceGroups.SIGEX | ContentServiceGroups.NCALayer;
-        private ContentServiceGroups _apis = DefaultApiS;
+        internal const ContentServiceGroups DefaultApis = ContentServiceGroups.SIGEX | ContentServiceGroups.NCALayer;
+        private ContentServiceGroups _apis = DefaultApis;
 
         /// <summary>
         /// Include writes the value even when it matches the default, so the enabled services are
         /// always explicit in the file.
         /// </summary>
         [JsonProperty("api", DefaultValueHandling = DefaultValueHandling.Include)]
-        [DefaultValue(DefaultApiS)]
+        [DefaultValue(DefaultApis)]
         internal ContentServiceGroups API
         {
             get

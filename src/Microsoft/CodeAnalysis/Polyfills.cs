@@ -26,6 +26,6 @@ namespace System.Runtime.CompilerServices
 		/// </summary>
 		public readonly int Version;
 
-		public RefSafetyRulesAttribute(int c) => this.Version = c;
+		public RefSafetyRulesAttribute(int version) => this.Version = version;
 	}
 }
