@@ -103,8 +103,7 @@ namespace TalbeRa.Common
             // passed in.
             var essCertId2 = new EssCertIDv2(hash);
             var attrValues = new DerSet(new SigningCertificateV2(essCertId2));
-            var attr = new Org.BouncyCastle.Asn1.Cms.Attribute(attrOid, attrValues);
-            return attr;
+            return new Org.BouncyCastle.Asn1.Cms.Attribute(attrOid, attrValues);
         }
 
         /// <summary>
