@@ -196,33 +196,17 @@ namespace TalbeRa.ServiceCore.SIGEX
                 return;
             }
 
+            byte[] cmsData;
             try
             {
                 string document = batch.Request.JSONEncoded ? JsonConvert.DeserializeObject<string>(body) : body;
                 byte[] content = batch.Request.Base64 ? Convert.FromBase64String(document) : Encoding.UTF8.GetBytes(document);
 
-                byte[] cmsData = CMSSign.SignContent(batch.Selected, content, new CMSSignParameters
+                cmsData = CMSSign.SignContent(batch.Selected, content, new CMSSignParameters
                 {
                     EncapsulateContent = batch.Request.EncapsulateContent,
                     AuthenticatedAttributes = CMSSignAttributeBuilder.BuildDefaultAuthenticatedAttributes(batch.Selected.Entry.CertificateDerEncoded)
                 }, CancellationToken.None).GetAwaiter().GetResult();
-
-                res.StatusCode = (int)global::WebSocketSharp.Net.HttpStatusCode.OK;
-                if (batch.Request.JSONEncoded)
-                {
-                    res.ContentType = "application/json";
-                    res.WriteContent(Encoding.UTF8.GetBytes(JsonConvert.ToString(Convert.ToBase64String(cmsData))));
-                }
-                else if (batch.Request.Base64)
-                {
-                    res.ContentType = "text/plain";
-                    res.WriteContent(Encoding.ASCII.GetBytes(Convert.ToBase64String(cmsData)));
-                }
-                else
-                {
-                    res.ContentType = "application/octet-stream";
-                    res.WriteContent(cmsData);
-                }
             }
             catch (Exception ex)
             {
@@ -244,6 +228,24 @@ namespace TalbeRa.ServiceCore.SIGEX
             else if (!running)
             {
                 batch.Cancel();
+            }
+
+            // The answer goes last: a page that asks after its last document finds the batch over.
+            res.StatusCode = (int)global::WebSocketSharp.Net.HttpStatusCode.OK;
+            if (batch.Request.JSONEncoded)
+            {
+                res.ContentType = "application/json";
+                res.WriteContent(Encoding.UTF8.GetBytes(JsonConvert.ToString(Convert.ToBase64String(cmsData))));
+            }
+            else if (batch.Request.Base64)
+            {
+                res.ContentType = "text/plain";
+                res.WriteContent(Encoding.ASCII.GetBytes(Convert.ToBase64String(cmsData)));
+            }
+            else
+            {
+                res.ContentType = "application/octet-stream";
+                res.WriteContent(cmsData);
             }
         }
 
